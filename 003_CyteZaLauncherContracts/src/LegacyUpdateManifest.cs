@@ -1,0 +1,3 @@
+namespace CyteZa.Launcher.Contracts
+{
+}

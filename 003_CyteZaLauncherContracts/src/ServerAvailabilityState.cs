@@ -1,0 +1,15 @@
+namespace CyteZa.Launcher.Contracts
+{
+    /// <summary>
+    /// AwaitingConnection is value 0, the state of any unset field.
+    /// </summary>
+    public enum ServerAvailabilityState
+    {
+        AwaitingConnection,
+        Checking,
+        Available,
+        Unavailable,
+        Maintenance,
+        QueryFailed
+    }
+}
