@@ -23,7 +23,7 @@ public sealed class ClientFileInventoryService : IClientFileInventoryService
         ".git"
     };
 
-    public async ValueTask<ClientInventoryResult> BuildInventoryAsync(string targetDirectory, IProgress<int>? progress, CancellationToken cancellationToken)
+    public async ValueTask<ClientInventoryResult> BuildInventoryAsync(string targetDirectory, IProgress<int>? progress = null, CancellationToken cancellationToken = default)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // Starts as complete and allowed; later steps only ever downgrade these flags.
@@ -252,14 +252,14 @@ public sealed class ClientFileInventoryService : IClientFileInventoryService
     {
         if (isReparsePoint)
         {
-            return FileProtectionClass.Blocked;
+            return FileProtectionClass.ReparsePointDetected;
         }
 
         var normalized = relativePath.Replace('\\', '/').TrimStart('/').ToLowerInvariant();
-        // Any ".." substring gives Invalid, including a file name such as "a..b".
+        // Any ".." substring gives UnsafePathDetected, including a file name such as "a..b".
         if (normalized.Contains(".."))
         {
-            return FileProtectionClass.Invalid;
+            return FileProtectionClass.UnsafePathDetected;
         }
 
         if (normalized.StartsWith("logs/") || normalized == "logs")

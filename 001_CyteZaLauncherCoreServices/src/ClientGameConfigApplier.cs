@@ -21,7 +21,7 @@ namespace CyteZa.Launcher.Core.Services
 
         public ClientGameConfigApplier(ILabLogger? logger = null)
         {
-            _logger = logger ?? new LabLogger(null);
+            _logger = logger ?? new LabLogger((ILauncherPathResolver?)null);
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ public sealed class SyntheticClientFixtureFactory : ISyntheticClientFixtureFacto
         return await GenerateScenarioAsync(destinationRoot, profile, SyntheticScenario.Clean, cancellationToken);
     }
 
-    public async ValueTask<string> GenerateScenarioAsync(string destinationRoot, SyntheticFixtureProfile profile, SyntheticScenario scenario, CancellationToken cancellationToken)
+    public async ValueTask<string> GenerateScenarioAsync(string destinationRoot, SyntheticFixtureProfile profile, SyntheticScenario scenario, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(destinationRoot))
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using CyteZa.Launcher.Contracts;
+using CyteZa.Launcher.Core.Interfaces;
 
 namespace CyteZa.Launcher.Core.Services;
 

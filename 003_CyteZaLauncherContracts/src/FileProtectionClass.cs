@@ -1,17 +1,19 @@
 namespace CyteZa.Launcher.Contracts
 {
     /// <summary>
-    /// OfficialCore is value 0 and becomes the class of any unset field.
+    /// None is value 0 and becomes the class of any unset field.
     /// </summary>
     public enum FileProtectionClass
     {
-        OfficialCore,
-        OfficialConfigurable,
-        PersonalLogs,
-        PersonalScreenshots,
-        PersonalSettings,
-        ExtraUnmanaged,
-        ReparsePointJunction,
-        UnsafeExcluded
+        None,
+        Standard,
+        Critical,
+        Configuration,
+        Log,
+        Cache,
+        GeneratedLabFile,
+        Unknown,
+        UnsafePathDetected,
+        ReparsePointDetected
     }
 }

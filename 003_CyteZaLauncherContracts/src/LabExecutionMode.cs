@@ -8,8 +8,8 @@ namespace CyteZa.Launcher.Contracts
         /// <summary>
         /// Read-only analysis is value 0, so an unset mode defaults to it.
         /// </summary>
-        ModeA_ReadOnlyAnalysis,
-        ModeB_SyntheticWritableIntegration,
-        ModeC_RealClientIntegration
+        DryRunAnalysis,
+        SyntheticWritableClientModeB,
+        RealClientIntegrationModeC
     }
 }

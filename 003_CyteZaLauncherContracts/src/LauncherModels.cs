@@ -17,20 +17,22 @@ public enum ClientFileComparisonStatus
     /// ClientManifestDiffItem whose Status was never set reads as Verified.
     /// </summary>
     Verified = 0,   // Presente e com SHA-256 exato e tamanho igual (incluindo par seguro .enc <-> plaintext planejado)
-    Missing = 1,    // Está no manifesto, mas não existe no disco
-    Mismatch = 2,   // Presente, mas SHA-256 ou tamanho difere do manifesto
-    Extra = 3,      // Presente no disco, mas ausente no manifesto (arquivo extra gerado pelo usuário ou mods)
+    MissingInClient = 1,    // Está no manifesto, mas não existe no disco
+    SizeMismatch = 2,   // Presente, mas o tamanho difere do manifesto
+    ExtraUnmanaged = 3,      // Presente no disco, mas ausente no manifesto (arquivo extra gerado pelo usuário ou mods)
     /// <summary>
     /// This is a comparison status. The protection decision for the same file is carried separately
-    /// in FileProtectionClass.ProtectedConfirm, and the two enums are not numerically aligned.
+    /// in FileProtectionClass, and the two enums are not numerically aligned.
     /// </summary>
-    Protected = 4,  // Está em diretórios protegidos (Data, Config, Logs, etc.) e não deve ser sobrescrito sem aprovação
+    ProtectedExisting = 4,  // Está em diretórios protegidos (Data, Config, Logs, etc.) e não deve ser sobrescrito sem aprovação
     /// <summary>
-    /// FileProtectionClass.Unsafe is a different enum whose implicit value is 2, the same number as
-    /// Mismatch here. Converting between the two by casting the number therefore changes the
-    /// meaning. PlannedUpdateAction.BlockedByPolicy is also 5, but only through its own numbering.
+    /// FileProtectionClass is a different enum with its own numbering. Converting between the two
+    /// by casting the number therefore changes the meaning.
     /// </summary>
-    Unsafe = 5      // Caminho fora do diretório do cliente ou traversal inválido (Segurança Crítica)
+    UnsafePathDetected = 5,      // Caminho fora do diretório do cliente ou traversal inválido (Segurança Crítica)
+    Sha256Mismatch = 6,     // Presente com o mesmo tamanho, mas SHA-256 difere do manifesto
+    Unreadable = 7,         // Presente, mas não pôde ser lido (bloqueado ou sem permissão)
+    ReparsePointDetected = 8 // Link simbólico, junção ou reparse point no caminho
 }
 
 /// <summary>
@@ -103,44 +105,6 @@ public sealed class ClientInstallationInspectionResult
     /// Justificativa de segurança para o bloqueio de execução.
     /// </summary>
     public string? BlockReason { get; set; }
-}
-
-/// <summary>
-/// Determinação de segurança física/cibernética para um arquivo do cliente (Layer de Proteção).
-/// Dita quais ações a Fase K (Atualização Segura) poderá realizar com o arquivo.
-/// </summary>
-public enum FileProtectionClass
-{
-    /// <summary>
-    /// Arquivo livre para substituição ou reparo incondicional a qualquer momento (ex: Data\Common\*, Data\Monster\*).
-    /// </summary>
-    SafeToSync,
-
-    /// <summary>
-    /// Arquivo Protegido: preservar e aguardar confirmação visual manual de Sobrescrita (ex: Data\Local\*, Data\Guild\*).
-    /// </summary>
-    ProtectedConfirm,
-
-    /// <summary>
-    /// Caminho bloqueado ou arquivo filtrado como fora de perímetro, executáveis, .dll, ou possível injeção (Segurança Absoluta).
-    /// </summary>
-    Unsafe
-}
-
-/// <summary>
-/// Estado de Laboratório Seguro do modo de operação do Launcher QA (v0.4.0-2C-LOCAL-LAB).
-/// </summary>
-public enum LabExecutionMode
-{
-    /// <summary>
-    /// Modo desativado (produção ou ambiente não isolado).
-    /// </summary>
-    Disabled,
-
-    /// <summary>
-    /// Modo de verificação LAB ativado. Proibida execução de leitura de manifesto remoto, geração de cache de manifesto real e iniciar processos.
-    /// </summary>
-    LocalLab
 }
 
 /// <summary>
@@ -276,7 +240,7 @@ public sealed class ClientManifestDiffItem
     public string RelativePath { get; set; } = string.Empty;
 
     /// <summary>
-    /// Status de comparação (Verified, Missing, Mismatch, Extra, Protected).
+    /// Status de comparação (Verified, MissingInClient, SizeMismatch, Sha256Mismatch, ExtraUnmanaged, ProtectedExisting).
     /// </summary>
     public ClientFileComparisonStatus Status { get; set; }
 
@@ -381,42 +345,6 @@ public sealed class ClientManifestComparisonResult
     /// </summary>
     public bool HasPolicyConflicts { get; set; }
 
-}
-
-/// <summary>
-/// Ação planejada de forma determinística pelo comparador de manifestos em seu dry-run.
-/// </summary>
-public enum PlannedUpdateAction
-{
-    /// <summary>
-    /// Nenhuma ação de disco ou arquivo pendente (íntegro ou preservado).
-    /// </summary>
-    NoAction = 0,
-
-    /// <summary>
-    /// Baixar e validar o pacote remoto lógico/cifrado (.enc) correspondente.
-    /// </summary>
-    StageRemoteEncPackage = 1,
-
-    /// <summary>
-    /// Apagar arquivo do disco em Staging segregado ou limpar metadados de pastas obsoletas de forma segura.
-    /// </summary>
-    PruneSafeTarget = 2,
-
-    /// <summary>
-    /// Preservar estado e aguardar confirmação explícita do OWNER (configurações locais, saves e logs de personagem).
-    /// </summary>
-    ProtectedUserDataSkip = 3,
-
-    /// <summary>
-    /// Preservar binários legados ou atualizações antigas em desenvolvimento toleradas do manifesto em dry-run (não-destrutivo).
-    /// </summary>
-    PreserveLegacy = 4,
-
-    /// <summary>
-    /// Bloqueio absoluto: caminho severo de traversal (..), colisão de nome re-serializado ou violation de segurança crítica.
-    /// </summary>
-    BlockedByPolicy = 5
 }
 
 /// <summary>

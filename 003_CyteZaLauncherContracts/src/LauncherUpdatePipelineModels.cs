@@ -180,4 +180,35 @@ public sealed class UpdateProgressSnapshot
     public bool AwaitingConfirmation { get; set; }
     public UpdateConfirmationRequest? PendingConfirmation { get; set; }
     public bool SelfUpdateRestartRequired { get; set; }
+
+    // Aliases of the properties above
+    public UpdatePhase Phase { get => (UpdatePhase)State; set => State = (LauncherUpdateState)value; }
+    public string CurrentFile { get => CurrentFileName; set => CurrentFileName = value; }
+    public double FilePercent { get => Percentage; set => Percentage = value; }
+    public double TotalPercent { get => Percentage; set => Percentage = value; }
+    public long DownloadedBytes { get => BytesProcessed; set => BytesProcessed = value; }
+    public long TotalDownloadBytes { get => TotalBytes; set => TotalBytes = value; }
+    public double Speed { get => SpeedBytesPerSec; set => SpeedBytesPerSec = value; }
+    public string Status { get => StatusDetailText; set => StatusDetailText = value; }
+}
+
+/// <summary>
+/// Second naming of the update states that UpdateProgressSnapshot.Phase reads and writes: each value
+/// is the LauncherUpdateState of the same meaning.
+/// </summary>
+public enum UpdatePhase
+{
+    DownloadingPatch = LauncherUpdateState.Downloading,
+    ApplyingUpdate = LauncherUpdateState.ApplyingUpdate,
+    ReadyToPlay = LauncherUpdateState.Completed
+}
+
+/// <summary>
+/// Exceção emitida quando uma operação é recusada pela política de segurança do laboratório.
+/// </summary>
+public class UnauthorizedOperationException : Exception
+{
+    public UnauthorizedOperationException(string message) : base(message)
+    {
+    }
 }

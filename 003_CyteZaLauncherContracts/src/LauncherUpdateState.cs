@@ -6,17 +6,19 @@ namespace CyteZa.Launcher.Contracts
     public enum LauncherUpdateState
     {
         Idle,
-        CheckingUpdates,
+        CheckingFiles,
         UpdateAvailable,
         PreparingDownload,
-        DownloadingFiles,
-        VerifyingIntegrity,
+        Downloading,
+        Verifying,
         ApplyingUpdate,
-        UpdateCompleted,
+        Completed,
         RollingBack,
         ConnectionError,
         MaintenanceMode,
         SecurityError,
-        VerificationUnavailable
+        IntegrityVerificationUnavailable,
+        Error,
+        ProtectedFileBlocked
     }
 }

@@ -30,11 +30,12 @@ namespace CyteZa.Launcher.Contracts
     public enum SecurityDecision
     {
         /// <summary>
-        /// Permit is value 0, so an unset decision allows the operation. FailClosed must be set
+        /// Allow is value 0, so an unset decision allows the operation. Block must be set
         /// explicitly.
         /// </summary>
-        Permit,
-        FailClosed
+        Allow,
+        Block,
+        InvalidClientPath
     }
 
     /// <summary>

@@ -12,8 +12,9 @@ namespace CyteZa.Launcher.Contracts
         Download,
         Replace,
         Verify,
-        Preserve,
-        BlockUnsafe,
-        ManualReviewRequired
+        SkipProtected,
+        Block,
+        ManualReviewRequired,
+        BlockedByLocalConflict
     }
 }

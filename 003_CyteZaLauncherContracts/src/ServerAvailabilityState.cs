@@ -7,7 +7,7 @@ namespace CyteZa.Launcher.Contracts
     {
         AwaitingConnection,
         Checking,
-        Available,
+        Online,
         Unavailable,
         Maintenance,
         QueryFailed

@@ -10,6 +10,26 @@ namespace CyteZa.Launcher.Contracts
         /// </summary>
         Small,
         Standard,
-        Stress
+        Stress,
+        Tiny,
+        MuBlankHan1316
+    }
+
+    /// <summary>
+    /// Content scenarios of a generated synthetic client workspace. Clean is value 0: the files
+    /// match the manifest exactly.
+    /// </summary>
+    public enum SyntheticScenario
+    {
+        Clean,
+        CorruptedStructure,
+        MissingFiles,
+        SizeMismatch,
+        HashMismatch,
+        Outdated,
+        Comprehensive,
+        ProtectedPersonal,
+        ExtraUnmanaged,
+        UnicodePaths
     }
 }

@@ -36,7 +36,8 @@ namespace CyteZa.Launcher.Contracts
     public enum UpdateJournalFileState
     {
         Planned,
-        Staged,
+        Downloaded,
+        VerifiedOnStaging,
         BackingUp,
         BackedUp,
         Replacing,

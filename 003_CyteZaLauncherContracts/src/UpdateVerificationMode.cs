@@ -6,12 +6,13 @@ namespace CyteZa.Launcher.Contracts
     public enum UpdateVerificationMode
     {
         /// <summary>
-        /// Legacy/Local Mock mode utilizing embedded plain-text SHA-256 verification.
+        /// Local lab mode against a test server: a client folder that looks like a real installation
+        /// (StartGame.exe or Main.exe plus Data) without LAB_CLIENT_MARKER.json is never touched.
         /// </summary>
-        LocalMock,
+        LocalLab,
         /// <summary>
         /// Secure production mode fetching updates via authenticated HTTP with manifest-level SHA-256 verification.
         /// </summary>
-        RemoteHttp
+        Manifest
     }
 }
