@@ -137,6 +137,17 @@ namespace CyteZa.Launcher.Core.Services
             return await ApplyConfigurationAsync(clientDirectory, resolution, isWindowMode, soundEnabled, soundVolume, musicEnabled, musicVolume, null, false, cancellationToken, "Eng").ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Applies saved launcher settings to their own client folder. An out-of-range resolution
+        /// index takes the first supported resolution, as the settings window does.
+        /// </summary>
+        public Task<ConfigApplyResult> ApplyConfigAsync(LauncherSettingsContract settings)
+        {
+            var resolutions = LauncherCatalogs.GetSupportedResolutions();
+            int index = settings.ResolutionIndex >= 0 && settings.ResolutionIndex < resolutions.Count ? settings.ResolutionIndex : 0;
+            return ApplyConfigurationAsync(settings.ClientDirectoryPath, resolutions[index], settings.IsWindowMode, settings.SoundEffectsEnabled, settings.SoundEffectsVolume, settings.MusicEnabled, settings.MusicVolume, settings.SavedAccountUsername, settings.RememberAccount, CancellationToken.None, settings.LanguageCode);
+        }
+
         public async Task<ConfigApplyResult> ApplyConfigurationAsync(string clientDirectory, ResolutionOptionItem resolution, bool isWindowMode, bool soundEnabled, int soundVolume, bool musicEnabled, int musicVolume, string? savedAccount, bool rememberAccount, CancellationToken cancellationToken, string languageCode = "Eng")
         {
             if (string.IsNullOrWhiteSpace(clientDirectory) || !Directory.Exists(clientDirectory))

@@ -540,17 +540,17 @@ namespace CyteZa.Launcher.App
                 // The applier is called directly with the same values. This checks the files the
                 // applier writes, not whether SaveSettings calls it.
                 var applyRes = Task.Run(async () => await applier.ApplyConfigurationAsync(
-                    clientDirectoryPath: configTestDir,
+                    clientDirectory: configTestDir,
                     resolution: targetRes,
-                    isWindowed: true,
-                    soundEffectsEnabled: true,
-                    soundEffectsVolume: 85,
+                    isWindowMode: true,
+                    soundEnabled: true,
+                    soundVolume: 85,
                     musicEnabled: true,
                     musicVolume: 45,
-                    username: "OwnerWarriorS21",
-                    saveLogin: true,
+                    savedAccount: "OwnerWarriorS21",
+                    rememberAccount: true,
                     cancellationToken: System.Threading.CancellationToken.None,
-                    selectedLanguage: "Eng")).GetAwaiter().GetResult();
+                    languageCode: "Eng")).GetAwaiter().GetResult();
 
                 if (!applyRes.Success)
                 {

@@ -1342,7 +1342,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                     cfgPlay?.SavedAccountUsername,
                     cfgPlay?.RememberAccount ?? false,
                     CancellationToken.None,
-                    languageCodeOverride: activeLang)
+                    languageCode: activeLang)
                 .ConfigureAwait(false);
             applier.ApplyLocalizedClientNotice(workingDir, activeLang);
         }
