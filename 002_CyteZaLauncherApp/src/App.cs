@@ -80,10 +80,12 @@ namespace CyteZa.Launcher.App
 
             string privKeyPath = Path.Combine(pathResolver.BaseDirectory, "lab", "keys", "lab_private_key.pem");
             // When the key is not under the base directory, a fixed staging directory is tried
-            // instead. If it is missing there too, ReadAllText throws and nothing is signed.
+            // instead. If it is missing there too, a new lab key pair is made under the base directory.
             if (!File.Exists(privKeyPath))
             {
-                privKeyPath = Path.Combine(@"C:\CyteZa-LAB\Launcher-Staging\v0.4.0-2C-LOCAL-LAB", "lab", "keys", "lab_private_key.pem");
+                string stagingKeyPath = Path.Combine(@"C:\CyteZa-LAB\Launcher-Staging\v0.4.0-2C-LOCAL-LAB", "lab", "keys", "lab_private_key.pem");
+                if (File.Exists(stagingKeyPath)) privKeyPath = stagingKeyPath;
+                else new SyntheticManifestGenerator().EnsureLabKeys(Path.GetDirectoryName(privKeyPath));
             }
 
             using var ecdsaSigner = System.Security.Cryptography.ECDsa.Create();
