@@ -292,7 +292,7 @@ public sealed class SyntheticClientFixtureFactory : ISyntheticClientFixtureFacto
             manifest.Files.Add(new ManifestFileItemV2
             {
                 Path = item.RelativePath,
-                Size = targetSize,
+                Size = headerBytes.Length + neededPayload,
                 Sha256 = hex,
                 RelativeUrl = item.RelativePath,
                 Policy = "official_strict",

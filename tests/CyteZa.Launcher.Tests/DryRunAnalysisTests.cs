@@ -24,9 +24,8 @@ public class DryRunAnalysisTests
 
         var c = report.ComparisonResult;
         // Comprehensive: one size mismatch, one hash mismatch, one missing file, five personal
-        // files plus the marker, and four unmanaged extras. version.dat (128 B in the manifest) is
-        // written as the longer fixture header alone, so it is a size mismatch too.
-        Assert.Equal((19, 4, 1, 3, 6, 4, 0), (c.VerifiedCount, c.NeedsUpdateCount, c.MissingCount, c.MismatchCount, c.ProtectedCount, c.ExtraCount, c.UnsafeCount));
+        // files plus the marker, and four unmanaged extras.
+        Assert.Equal((20, 3, 1, 2, 6, 4, 0), (c.VerifiedCount, c.NeedsUpdateCount, c.MissingCount, c.MismatchCount, c.ProtectedCount, c.ExtraCount, c.UnsafeCount));
         PlannedUpdateAction ActionOf(string path) => report.GeneratedPlan.Operations.Single(o => o.RelativePath == path).Action;
         Assert.Equal(PlannedUpdateAction.Download, ActionOf("Data/Effect/Effect.bmd"));
         Assert.Equal(PlannedUpdateAction.Replace, ActionOf("Data/Local/ServerList.bmd"));
