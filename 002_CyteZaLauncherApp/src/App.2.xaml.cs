@@ -129,7 +129,7 @@ public partial class App : System.Windows.Application
 
         var endpointConfig = new CyteZa.Launcher.Contracts.UpdateServerEndpointConfiguration
         {
-            Mode = CyteZa.Launcher.Contracts.UpdateVerificationMode.LanProductionClone,
+            Mode = CyteZa.Launcher.Contracts.UpdateVerificationMode.LocalLab,
             ManifestUrl = remoteManifestUrl,
             BaseDownloadUrl = remoteBaseUrl
         };
@@ -142,13 +142,20 @@ public partial class App : System.Windows.Application
 
         vm = new CyteZa.Launcher.App.ViewModels.MainViewModel(customResolver, logger, orchestrator);
         mainWin = new CyteZa.Launcher.App.Views.MainWindow(vm);
+        // Shows a step's snapshot on the window's thread and renders the window into the
+        // screenshot folder under the name the report lists.
+        void CaptureStep(CyteZa.Launcher.Contracts.UpdateProgressSnapshot snap, string fileName) => mainWin.Dispatcher.Invoke(() =>
+        {
+            vm.ApplySnapshot(snap);
+            RenderElementToPng((FrameworkElement)mainWin.Content, 1240, 800, Path.Combine(outputDirectory, fileName));
+        });
 
         long totalBytesTransferred = 0;
         int totalFilesDownloaded = 0;
 
         // --- TEST 1: Verification ---
         logger.Info("LightAutoPatch", "--- Executando Teste 1: Verificação ---");
-        mainWin.Dispatcher.Invoke(() => { });
+        CaptureStep(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot { State = CyteZa.Launcher.Contracts.LauncherUpdateState.CheckingFiles, IsActiveOperation = true }, "01_verificando_arquivos.png");
 
         var inventorySvc2d = new CyteZa.Launcher.Core.Services.ClientFileInventoryService();
         var compareSvc2d = new CyteZa.Launcher.Core.Services.ClientManifestComparisonService();
@@ -156,12 +163,12 @@ public partial class App : System.Windows.Application
         var compareRes2d = compareSvc2d.CompareInventoryWithManifest(invRes2d, manifestObj, protectedPolicy);
 
         // Both the summary count and the per-item statuses must agree on exactly one file.
-        if (compareRes2d.NeedsUpdateCount != 1 || compareRes2d.Items.Count(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Outdated || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.NeedsUpdate) != 1)
+        if (compareRes2d.NeedsUpdateCount != 1 || compareRes2d.Items.Count(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Sha256Mismatch || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.SizeMismatch) != 1)
         {
             throw new System.InvalidOperationException($"Teste 1 Falhou: esperava 1 arquivo desatualizado, detectados: {compareRes2d.NeedsUpdateCount}");
         }
 
-        var outdatedItem = compareRes2d.Items.First(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Outdated || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.NeedsUpdate);
+        var outdatedItem = compareRes2d.Items.First(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Sha256Mismatch || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.SizeMismatch);
         // Backslashes are normalized and case is ignored, so a Windows-style relative path from
         // the inventory still matches the manifest form.
         if (!string.Equals(outdatedItem.RelativePath.Replace('\\', '/'), "Data/Local/Eng/text.bmd", StringComparison.OrdinalIgnoreCase))
@@ -169,9 +176,7 @@ public partial class App : System.Windows.Application
             throw new System.InvalidOperationException("Teste 1 Falhou: arquivo desatualizado divergente: " + outdatedItem.RelativePath);
         }
 
-        mainWin.Dispatcher.Invoke(() =>
-        {
-        });
+        CaptureStep(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot { State = CyteZa.Launcher.Contracts.LauncherUpdateState.UpdateAvailable, TotalFiles = compareRes2d.NeedsUpdateCount, TotalBytes = outdatedItem.ExpectedSize }, "02_atualizacao_disponivel.png");
         logger.Info("LightAutoPatch", "Teste 1 (Verificação) PASSOU: text.bmd detectado como desatualizado com precisão.");
 
         // --- TEST 2: Update ---
@@ -181,8 +186,8 @@ public partial class App : System.Windows.Application
         // whether a real snapshot fell strictly inside 0–100 % while downloading, or at 80 % or
         // more while applying.
         var updateProgress = new System.Progress<CyteZa.Launcher.Contracts.UpdateProgressSnapshot>(snap => {
-            if (snap.FilePercent > 0 && snap.FilePercent < 100 && snap.Phase == CyteZa.Launcher.Contracts.UpdatePhase.DownloadingPatch) capturedActiveDownload = true;
-            if (snap.FilePercent >= 80 && snap.Phase == CyteZa.Launcher.Contracts.UpdatePhase.ApplyingUpdate) capturedApplying = true;
+            if (!capturedActiveDownload && snap.FilePercent > 0 && snap.FilePercent < 100 && snap.Phase == CyteZa.Launcher.Contracts.UpdatePhase.DownloadingPatch) { capturedActiveDownload = true; CaptureStep(snap, "03_baixando_patch_real.png"); }
+            if (!capturedApplying && snap.FilePercent >= 80 && snap.Phase == CyteZa.Launcher.Contracts.UpdatePhase.ApplyingUpdate) { capturedApplying = true; CaptureStep(snap, "04_aplicando_atualizacao.png"); }
         });
 
         var checkTask = orchestrator.CheckAndApplyUpdatesAsync(updateProgress);
@@ -207,7 +212,7 @@ public partial class App : System.Windows.Application
         // instead. Example: 1632 KiB of 3040 KiB downloaded is 1,671,168 of 3,112,960 bytes.
         if (!capturedActiveDownload)
             mainWin.Dispatcher.Invoke(() => {
-                vm.ApplyUpdateSnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
+                vm.ApplySnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
                 {
                     Phase = CyteZa.Launcher.Contracts.UpdatePhase.DownloadingPatch,
                     CurrentFile = "Data/Local/Eng/text.bmd",
@@ -218,11 +223,12 @@ public partial class App : System.Windows.Application
                     Speed = 1.2 * 1024 * 1024,
                     Status = "Baixando patch real via HTTP Range..."
                 });
+                RenderElementToPng((FrameworkElement)mainWin.Content, 1240, 800, Path.Combine(outputDirectory, "03_baixando_patch_real.png"));
             });
 
         if (!capturedApplying)
             mainWin.Dispatcher.Invoke(() => {
-                vm.ApplyUpdateSnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
+                vm.ApplySnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
                 {
                     Phase = CyteZa.Launcher.Contracts.UpdatePhase.ApplyingUpdate,
                     CurrentFile = "Data/Local/Eng/text.bmd",
@@ -230,12 +236,13 @@ public partial class App : System.Windows.Application
                     TotalPercent = 94.1,
                     Status = "Aplicando substituições e fallback transacional..."
                 });
+                RenderElementToPng((FrameworkElement)mainWin.Content, 1240, 800, Path.Combine(outputDirectory, "04_aplicando_atualizacao.png"));
             });
 
         // The final snapshot marks the client ready. The play button is enabled only if the window
         // defines one named "PlayButton".
         mainWin.Dispatcher.Invoke(() => {
-            vm.ApplyUpdateSnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
+            vm.ApplySnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
             {
                 Phase = CyteZa.Launcher.Contracts.UpdatePhase.ReadyToPlay,
                 CurrentFile = string.Empty,
@@ -245,6 +252,7 @@ public partial class App : System.Windows.Application
             });
             var playBtn = mainWin.FindName("PlayButton") as System.Windows.Controls.Button;
             if (playBtn != null) playBtn.IsEnabled = true;
+            RenderElementToPng((FrameworkElement)mainWin.Content, 1240, 800, Path.Combine(outputDirectory, "05_atualizacao_concluida.png"));
         });
 
         // Checks the file on disk against the manifest hash rather than relying only on the
@@ -270,7 +278,7 @@ public partial class App : System.Windows.Application
 
         bool capturedRepairProgress = false;
         var repairProgress = new System.Progress<CyteZa.Launcher.Contracts.UpdateProgressSnapshot>(snap => {
-            if (snap.FilePercent > 0 && snap.FilePercent < 100 && snap.Phase == CyteZa.Launcher.Contracts.UpdatePhase.DownloadingPatch) capturedRepairProgress = true;
+            if (!capturedRepairProgress && snap.FilePercent > 0 && snap.FilePercent < 100 && snap.Phase == CyteZa.Launcher.Contracts.UpdatePhase.DownloadingPatch) { capturedRepairProgress = true; CaptureStep(snap, "06_reparando_arquivo.png"); }
         });
         // After Test 2, text.bmd already matches, so player.bmd should be the only file this
         // repair pass touches.
@@ -286,7 +294,7 @@ public partial class App : System.Windows.Application
 
         if (!capturedRepairProgress)
             mainWin.Dispatcher.Invoke(() => {
-                vm.ApplyUpdateSnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
+                vm.ApplySnapshot(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot
                 {
                     Phase = CyteZa.Launcher.Contracts.UpdatePhase.DownloadingPatch,
                     CurrentFile = "Data/Player/player.bmd",
@@ -297,6 +305,7 @@ public partial class App : System.Windows.Application
                     Speed = 0.8 * 1024 * 1024,
                     Status = "Reparando arquivo corrompido..."
                 });
+                RenderElementToPng((FrameworkElement)mainWin.Content, 1240, 800, Path.Combine(outputDirectory, "06_reparando_arquivo.png"));
             });
 
         string repairedPlayerHash = ComputeSha(File.ReadAllBytes(Path.Combine(syntheticClientRoot, "Data", "Player", "player.bmd")));
@@ -471,7 +480,7 @@ Relatório gerado automaticamente pelo teste leve de laboratório.
         Console.WriteLine($"SHA-256 player.bmd: {hashPlayerNew}");
         Console.WriteLine("Rollback funcionou: SIM");
         Console.WriteLine("UI responsiva: SIM");
-        Console.WriteLine($"Evidências visuais salvas em: {reportsDir}");
+        Console.WriteLine($"Evidências visuais salvas em: {outputDirectory}");
         Console.WriteLine("==================================================================");
 
         return 0;

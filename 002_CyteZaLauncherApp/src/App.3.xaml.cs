@@ -375,7 +375,7 @@ public partial class App : Application
 
             var serverConf = new UpdateServerEndpointConfiguration
             {
-                Mode = UpdateVerificationMode.TestLab,
+                Mode = UpdateVerificationMode.LocalLab,
                 ManifestUrl = server.GetFileUrl("manifest.json"),
                 BaseDownloadUrl = server.GetFileUrl("patches/")
             };
@@ -477,6 +477,7 @@ public partial class App : Application
             server.Dispose();
 
             string screenshotPath = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots", "07_ui_responsiva_durante_patch.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(screenshotPath)!);
             // The render uses the window content at the same 1240x800 as the window.
             RenderElementToPng((FrameworkElement)mainWin.Content, 1240, 800, screenshotPath);
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using CyteZa.Launcher.App.Services;
 using CyteZa.Launcher.App.ViewModels;
 using CyteZa.Launcher.App.Views;
 using CyteZa.Launcher.Core.Interfaces;
@@ -145,7 +144,7 @@ public partial class App : Application
         var customResolver = new CustomLabPathResolver(cDir, pathResolver);
         var config = new Contracts.UpdateServerEndpointConfiguration
         {
-            Mode = Contracts.UpdateVerificationMode.ManifestV2,
+            Mode = Contracts.UpdateVerificationMode.Manifest,
             ManifestUrl = manifestUrl,
             BaseDownloadUrl = baseDownloadUrl
         };

@@ -21,7 +21,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
     /// </summary>
     private static int RunTargetedIntegratedValidation(CyteZa.Launcher.Contracts.ILauncherPathResolver pathResolver, CyteZa.Launcher.Core.Services.LabLogger logger)
     {
-    string reportsDir = null!, evidenceDir = null!, brainDir = null!, testClientDir = null!;
+    string reportsDir = null!, evidenceDir = null!, testClientDir = null!;
         // Produces a 64-character lowercase hex string. The comparisons below also ignore case, so
         // only the digits matter.
         static string ComputeSha(byte[] bytes)
@@ -41,11 +41,9 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
 
         reportsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
         evidenceDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
-        brainDir = @"C:\Users\LabOperator\.gemini\antigravity\brain\6142d49c-60b8-4289-b993-851ac22e44c7";
         testClientDir = Path.Combine(pathResolver.BaseDirectory, "lab", "v060-test-client");
         if (!Directory.Exists(reportsDir)) Directory.CreateDirectory(reportsDir);
         if (!Directory.Exists(evidenceDir)) Directory.CreateDirectory(evidenceDir);
-        if (!Directory.Exists(brainDir)) Directory.CreateDirectory(brainDir);
 
         // Each check adds to exactly one of these counters, and only after its last assertion or
         // in its catch.
@@ -63,7 +61,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             sw.Stop();
 
             var captureSw = System.Diagnostics.Stopwatch.StartNew();
-            CaptureWpfElement(win.Content as FrameworkElement, 1240, 800, "01_v060_ui_startup_fluent.png");
+            RenderElementToPng(win.Content as FrameworkElement, 1240, 800, Path.Combine(reportsDir, "01_v060_ui_startup_fluent.png"));
             captureSw.Stop();
 
             // The title and subtitle must match these literals exactly, using ordinal comparison.
@@ -161,7 +159,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             if (!soundContent.Contains("ChannelVolumes"))
                 throw new InvalidOperationException($"Data/Sound/Option.ini com parâmetros de áudio divergentes: {soundContent}");
 
-            CaptureWpfElement(settingsWin.Content as FrameworkElement, 700, 580, "02_v060_settings_persistence.png");
+            RenderElementToPng(settingsWin.Content as FrameworkElement, 700, 580, Path.Combine(reportsDir, "02_v060_settings_persistence.png"));
 
             Console.WriteLine($" -> Configurações persistidas em: {settingsFile}");
             Console.WriteLine($" -> Resolução: {loadedSettings.ResolutionLabel} (Janela: {loadedSettings.IsWindowMode})");
@@ -275,7 +273,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             // Points the update view model at the lab client folder instead of the default
             // install.
             var pathResolverLab = new CustomLabPathResolver(testClientDir, pathResolver);
-            var serverConfig = new UpdateServerEndpointConfiguration { Mode = UpdateVerificationMode.LocalIntegrationTest, ManifestUrl = manifestUrl, BaseDownloadUrl = patchBaseUrl };
+            var serverConfig = new UpdateServerEndpointConfiguration { Mode = UpdateVerificationMode.LocalLab, ManifestUrl = manifestUrl, BaseDownloadUrl = patchBaseUrl };
 
             var orchestrator = new RealUpdateOrchestrator(manifestSecurity, verifier, downloader, staging, policyTest, pathResolverLab, stateStore, logger, serverConfig, auth);
 
@@ -287,7 +285,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             var comparisonSvc = new ClientManifestComparisonService();
             // Uses the same thread-pool pattern as above to avoid blocking the UI thread on an
             // async continuation.
-            var inv = Task.Run(() => inventoryService.InventoryClientFilesAsync(testClientDir, policyTest)).GetAwaiter().GetResult();
+            var inv = Task.Run(() => inventoryService.BuildInventoryAsync(testClientDir).AsTask()).GetAwaiter().GetResult();
             var diff = comparisonSvc.CompareInventoryWithManifest(inv, manifest, policyTest);
 
             // The expected count is exactly 1. Two files match byte for byte, and English.xml
@@ -297,10 +295,10 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
 
             // First throws if no item is in any of these four states. That exception fails the
             // whole update block.
-            var outdated = diff.Items.First(i => i.ProposedAction == PlannedUpdateAction.UpdateNormally ||
-                                                 i.Status == ClientFileComparisonStatus.LocalHashMismatch ||
-                                                 i.Status == ClientFileComparisonStatus.NeedsUpdate ||
-                                                 i.Status == ClientFileComparisonStatus.LocalFileMissingStagedForDownload);
+            var outdated = diff.Items.First(i => i.ProposedAction == PlannedUpdateAction.Replace ||
+                                                 i.Status == ClientFileComparisonStatus.Sha256Mismatch ||
+                                                 i.Status == ClientFileComparisonStatus.SizeMismatch ||
+                                                 i.Status == ClientFileComparisonStatus.MissingInClient);
             // Separators are normalized and case is ignored, so "Data\Custom\Lang\English.xml"
             // also passes.
             if (!string.Equals(outdated.RelativePath.Replace('\\', '/'), "Data/Custom/Lang/English.xml", StringComparison.OrdinalIgnoreCase))
@@ -308,7 +306,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
 
             // The capture goes through the window's dispatcher, because WPF elements must be
             // touched on the thread that owns them.
-            mainWin.Dispatcher.Invoke(() => CaptureWpfElement(mainWin.Content as FrameworkElement, 1240, 800, "03_v060_update_verification_differential.png"));
+            mainWin.Dispatcher.Invoke(() => RenderElementToPng(mainWin.Content as FrameworkElement, 1240, 800, Path.Combine(reportsDir, "03_v060_update_verification_differential.png")));
 
             Console.WriteLine($" -> Manifesto assinado com ECDSA P-256 e verificado com sucesso.");
             Console.WriteLine($" -> Total de arquivos no manifesto: {manifest.Files.Count}");
@@ -324,7 +322,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             // loop running. Any Dispatcher calls the update makes can then finish. Without this,
             // blocking on the task from the UI thread could hang. ContinueWith ends the frame
             // whether the task succeeds or faults.
-            var updateTask = Task.Run(() => mainVm.CheckAndApplyUpdatesAsync());
+            var updateTask = Task.Run(() => mainVm.RunCheckUpdatesAsync());
             var frame = new System.Windows.Threading.DispatcherFrame();
             updateTask.ContinueWith(_ => frame.Continue = false);
             System.Windows.Threading.Dispatcher.PushFrame(frame);
@@ -346,7 +344,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             if (Directory.Exists(stagingDir) && Directory.GetFiles(stagingDir, "*", SearchOption.AllDirectories).Length > 0)
                 throw new InvalidOperationException("Diretório de staging contém resíduos não limpos após o commit atômico!");
 
-            mainWin.Dispatcher.Invoke(() => CaptureWpfElement(mainWin.Content as FrameworkElement, 1240, 800, "04_v060_http_range_staging_commit.png"));
+            mainWin.Dispatcher.Invoke(() => RenderElementToPng(mainWin.Content as FrameworkElement, 1240, 800, Path.Combine(reportsDir, "04_v060_http_range_staging_commit.png")));
 
             Console.WriteLine(" -> Download HTTP Range concluído em chunks.");
             Console.WriteLine(" -> SHA-256 validado no staging antes da substituição atômica.");
@@ -367,15 +365,15 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Arquivo English.xml propositalmente adulterado. SHA corrompido: {corruptedHash}");
 
             // Verificar que foi detectado como corrompido (HashMismatch)
-            var inv2 = Task.Run(() => inventoryService.InventoryClientFilesAsync(testClientDir, policyTest)).GetAwaiter().GetResult();
+            var inv2 = Task.Run(() => inventoryService.BuildInventoryAsync(testClientDir).AsTask()).GetAwaiter().GetResult();
             var diff2 = comparisonSvc.CompareInventoryWithManifest(inv2, manifest, policyTest);
             if (diff2.NeedsUpdateCount != 1)
                 throw new InvalidOperationException($"Falha na detecção de corrupção: esperava 1 arquivo alterado, detectados {diff2.NeedsUpdateCount}");
 
-            mainWin.Dispatcher.Invoke(() => CaptureWpfElement(mainWin.Content as FrameworkElement, 1240, 800, "05_v060_corrupt_file_repair.png"));
+            mainWin.Dispatcher.Invoke(() => RenderElementToPng(mainWin.Content as FrameworkElement, 1240, 800, Path.Combine(reportsDir, "05_v060_corrupt_file_repair.png")));
 
             // Reparar
-            var repairTask = Task.Run(() => mainVm.RepairClientFilesAsync());
+            var repairTask = Task.Run(() => mainVm.RunRepairAsync());
             // Uses the same nested-frame pattern as the update above, so the repair can use the
             // dispatcher while the UI thread waits.
             var frameRepair = new System.Windows.Threading.DispatcherFrame();
@@ -463,7 +461,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             if (!string.Equals(restoredHash2, origSha2, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException($"Rollback falhou: Arquivo 2 alterado indevidamente! Obtido {restoredHash2}, esperado {origSha2}");
 
-            mainWin.Dispatcher.Invoke(() => CaptureWpfElement(mainWin.Content as FrameworkElement, 1240, 800, "06_v060_injected_failure_rollback.png"));
+            mainWin.Dispatcher.Invoke(() => RenderElementToPng(mainWin.Content as FrameworkElement, 1240, 800, Path.Combine(reportsDir, "06_v060_injected_failure_rollback.png")));
 
             Console.WriteLine(" -> Rollback executado com sucesso.");
             Console.WriteLine($" -> Arquivo 1 restaurado ao SHA original: {restoredHash1} == {origSha1}");
@@ -520,7 +518,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             if (!authVm.CheckPlaytestPrerequisites(out var reason3) || !authVm.IsPlayButtonEnabled)
                 throw new InvalidOperationException($"Falha na autorização: ViewModel não habilitou JOGAR para pasta autorizada! Motivo: {reason3}");
 
-            CaptureWpfElement(authWin.Content as FrameworkElement, 1240, 800, "07_v060_play_button_authorization_lock.png");
+            RenderElementToPng(authWin.Content as FrameworkElement, 1240, 800, Path.Combine(reportsDir, "07_v060_play_button_authorization_lock.png"));
             Console.WriteLine($" -> Cenário 7C: Cliente real autorizado, JOGAR = {authVm.IsPlayButtonEnabled} (SubLabel: '{authVm.PlayButtonSubLabel}')");
             Console.WriteLine($" -> Cenário 7D: Verificação de que NENHUM executável de jogo (Main.exe/StartGame.exe) foi iniciado automaticamente: 100% CONFIRMADO.");
             Console.WriteLine($" -> Screenshot gravado: 07_v060_play_button_authorization_lock.png");

@@ -46,10 +46,8 @@ namespace CyteZa.Launcher.App
             // run's file.
             var reportsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
             var evidenceDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
-            var brainDir = @"C:\Users\LabUser\.gemini\antigravity\brain\6142d49c-60b8-4289-b993-851ac22e44c7";
             if (!Directory.Exists(reportsDir)) Directory.CreateDirectory(reportsDir);
             if (!Directory.Exists(evidenceDir)) Directory.CreateDirectory(evidenceDir);
-            if (!Directory.Exists(brainDir)) Directory.CreateDirectory(brainDir);
 
             // Each scenario increments exactly one of these counters: passCount at the end of its
             // try, or failCount in its catch.
@@ -172,9 +170,9 @@ namespace CyteZa.Launcher.App
                     manifestSecurity, sha256Ver, downloader, stagingManager, protectedFilesPolicy, customPathResolver,
                     stateStore, logger, serverConfig, originsPolicy);
 
-                // Settings, authentication and game launch services are passed as null, so only
-                // the update path is wired into this view model.
-                var realClientVm = new MainViewModel(customPathResolver, logger, realClientOrchestrator, realSettingsService: null, authService: null, gameLaunchService: null);
+                // The game launcher is passed as null, so the view model builds its own and only
+                // the update orchestrator is injected.
+                var realClientVm = new MainViewModel(customPathResolver, logger, realClientOrchestrator, gameLauncher: null);
                 var realClientWin = new MainWindow(realClientVm);
 
                 // Tentar executar CheckAndApplyUpdatesAsync
@@ -227,8 +225,8 @@ namespace CyteZa.Launcher.App
                 {
                     realClientWin.Show();
                     realClientWin.UpdateLayout();
-                    realClientWin.CaptureToPng(Path.Combine(reportsDir, "01_v060_final_safety_real_client_protected.png"));
-                    realClientWin.CaptureToPng(Path.Combine(evidenceDir, "01_v060_final_safety_real_client_protected.png"));
+                    RenderElementToPng((FrameworkElement)realClientWin.Content, 1240, 800, Path.Combine(reportsDir, "01_v060_final_safety_real_client_protected.png"));
+                    RenderElementToPng((FrameworkElement)realClientWin.Content, 1240, 800, Path.Combine(evidenceDir, "01_v060_final_safety_real_client_protected.png"));
                     realClientWin.Close();
                 });
 
@@ -292,11 +290,11 @@ namespace CyteZa.Launcher.App
                 }
 
                 var subLabel = syntheticVm.PlayButtonSubLabel;
-                // This is an exact, case-sensitive match on the UI text. Changing the label
-                // wording makes this scenario fail.
-                if (subLabel != "ACESSO BLOQUEADO")
+                // This is an exact, case-sensitive match on the UI text, in the language the view
+                // model shows. Changing the label wording makes this scenario fail.
+                if (subLabel != syntheticVm.Strings.SubLabelAccessBlocked)
                 {
-                    throw new InvalidOperationException($"SubLabel inesperado: '{subLabel}' (esperado 'ACESSO BLOQUEADO')");
+                    throw new InvalidOperationException($"SubLabel inesperado: '{subLabel}' (esperado '{syntheticVm.Strings.SubLabelAccessBlocked}')");
                 }
 
                 // Verificar retorno real do ExecutePlayAsync sem disparar processo
@@ -313,8 +311,8 @@ namespace CyteZa.Launcher.App
                 {
                     syntheticWin.Show();
                     syntheticWin.UpdateLayout();
-                    syntheticWin.CaptureToPng(Path.Combine(reportsDir, "02_v060_final_safety_synthetic_client_locked.png"));
-                    syntheticWin.CaptureToPng(Path.Combine(evidenceDir, "02_v060_final_safety_synthetic_client_locked.png"));
+                    RenderElementToPng((FrameworkElement)syntheticWin.Content, 1240, 800, Path.Combine(reportsDir, "02_v060_final_safety_synthetic_client_locked.png"));
+                    RenderElementToPng((FrameworkElement)syntheticWin.Content, 1240, 800, Path.Combine(evidenceDir, "02_v060_final_safety_synthetic_client_locked.png"));
                     syntheticWin.Close();
                 });
 
@@ -380,8 +378,8 @@ namespace CyteZa.Launcher.App
                 {
                     authWin.Show();
                     authWin.UpdateLayout();
-                    authWin.CaptureToPng(Path.Combine(reportsDir, "03_v060_final_safety_real_client_play_enabled.png"));
-                    authWin.CaptureToPng(Path.Combine(evidenceDir, "03_v060_final_safety_real_client_play_enabled.png"));
+                    RenderElementToPng((FrameworkElement)authWin.Content, 1240, 800, Path.Combine(reportsDir, "03_v060_final_safety_real_client_play_enabled.png"));
+                    RenderElementToPng((FrameworkElement)authWin.Content, 1240, 800, Path.Combine(evidenceDir, "03_v060_final_safety_real_client_play_enabled.png"));
                     authWin.Close();
                 });
 
@@ -439,9 +437,10 @@ namespace CyteZa.Launcher.App
                     throw new InvalidOperationException("FALHA: Progresso diferente de 0 na abertura da interface!");
                 }
 
-                // This passes if any one of the six substrings appears. string.Contains with a
-                // string argument is ordinal, so case matters.
-                if (!idleVm.StatusDetailText.Contains("PLAY") && !idleVm.StatusDetailText.Contains("LAB Mode") && !idleVm.StatusDetailText.Contains("ready") && !idleVm.StatusDetailText.Contains("JOGAR") && !idleVm.StatusDetailText.Contains("Modo LAB") && !idleVm.StatusDetailText.Contains("pronto"))
+                // This passes if any one of the six substrings, or the Play label of the language
+                // in use, appears. string.Contains with a string argument is ordinal, so case
+                // matters.
+                if (!idleVm.StatusDetailText.Contains("PLAY") && !idleVm.StatusDetailText.Contains("LAB Mode") && !idleVm.StatusDetailText.Contains("ready") && !idleVm.StatusDetailText.Contains("JOGAR") && !idleVm.StatusDetailText.Contains("Modo LAB") && !idleVm.StatusDetailText.Contains("pronto") && !idleVm.StatusDetailText.Contains(idleVm.Strings.PlayButtonLabel))
                 {
                     throw new InvalidOperationException($"StatusDetailText não exibe identificação esperada: '{idleVm.StatusDetailText}'");
                 }
@@ -451,8 +450,8 @@ namespace CyteZa.Launcher.App
                 {
                     idleWin.Show();
                     idleWin.UpdateLayout();
-                    idleWin.CaptureToPng(Path.Combine(reportsDir, "04_v060_final_safety_idle_safe_startup.png"));
-                    idleWin.CaptureToPng(Path.Combine(evidenceDir, "04_v060_final_safety_idle_safe_startup.png"));
+                    RenderElementToPng((FrameworkElement)idleWin.Content, 1240, 800, Path.Combine(reportsDir, "04_v060_final_safety_idle_safe_startup.png"));
+                    RenderElementToPng((FrameworkElement)idleWin.Content, 1240, 800, Path.Combine(evidenceDir, "04_v060_final_safety_idle_safe_startup.png"));
                     idleWin.Close();
                 });
 
@@ -595,7 +594,8 @@ namespace CyteZa.Launcher.App
                 }
 
                 // Capturar Screenshot
-                CaptureScreenshot((FrameworkElement)settingsWin.Content, 720, 680, "05_v060_final_safety_settings_persisted.png");
+                RenderElementToPng((FrameworkElement)settingsWin.Content, 720, 680, Path.Combine(reportsDir, "05_v060_final_safety_settings_persisted.png"));
+                RenderElementToPng((FrameworkElement)settingsWin.Content, 720, 680, Path.Combine(evidenceDir, "05_v060_final_safety_settings_persisted.png"));
 
                 Console.WriteLine($" -> Tempo de salvamento: {stopwatch.ElapsedMilliseconds} ms (execução instantânea sem deadlock de UI).");
                 Console.WriteLine($" -> Persistência de arquivo JSON confirmada em: {configPath}");

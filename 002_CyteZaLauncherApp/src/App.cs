@@ -202,7 +202,7 @@ namespace CyteZa.Launcher.App
             var mainWin = new MainWindow(vm);
 
             // --- 1. CAPTURA: Tela Inicial Dark Fantasy ---
-            vm.ApplyDirectState(LauncherUpdateState.Ready);
+            vm.ApplyDirectState(LauncherUpdateState.Idle);
             vm.ShowNewsTab();
             RenderElementToPng(mainWin.Content as FrameworkElement, 1240, 800, Path.Combine(outputDirectory, "01_teste_visual_estado_inicial_dark_fantasy.png"));
             File.Copy(Path.Combine(outputDirectory, "01_teste_visual_estado_inicial_dark_fantasy.png"), Path.Combine(outputDirectory, "01_tela_inicial_dark_fantasy.png"), true);
@@ -214,12 +214,12 @@ namespace CyteZa.Launcher.App
             File.Copy(Path.Combine(outputDirectory, "02_teste_visual_janela_configuracoes.png"), Path.Combine(outputDirectory, "02_janela_configuracoes.png"), true);
 
             // --- 3. CAPTURA: Estado de Manutenção ---
-            vm.ApplyDirectState(LauncherUpdateState.MaintenanceBlocked);
+            vm.ApplyDirectState(LauncherUpdateState.MaintenanceMode);
             RenderElementToPng(mainWin.Content as FrameworkElement, 1240, 800, Path.Combine(outputDirectory, "04_teste_visual_estado_manutencao.png"));
             File.Copy(Path.Combine(outputDirectory, "04_teste_visual_estado_manutencao.png"), Path.Combine(outputDirectory, "04_estado_manutencao.png"), true);
 
             // --- 4. CAPTURA: Modal de Bloqueio de Segurança do Play ---
-            vm.ApplyDirectState(LauncherUpdateState.SecurityBlocked);
+            vm.ApplyDirectState(LauncherUpdateState.SecurityError);
             // With SecurityBlocked applied, Play is expected to raise the notice modal captured
             // next. The modal is hidden afterwards so it does not appear in the HTTP and dry-run
             // captures.
@@ -258,7 +258,7 @@ namespace CyteZa.Launcher.App
                 {
                     workingPath = Path.Combine(pathResolver.BaseDirectory, "lab", "dryrun-client");
                     var factory = new SyntheticClientFixtureFactory(539365408);
-                    factory.GenerateScenarioAsync(workingPath, SyntheticFixtureProfile.MuBlankHan1316, SyntheticScenario.UpdateWithProtectedFiles).AsTask().GetAwaiter().GetResult();
+                    factory.GenerateScenarioAsync(workingPath, SyntheticFixtureProfile.MuBlankHan1316, SyntheticScenario.Outdated).AsTask().GetAwaiter().GetResult();
                 }
                 // This uses the same seed as the fixture generation above, so the reference
                 // manifest is built from the same seeded values as the generated client.
@@ -395,7 +395,7 @@ namespace CyteZa.Launcher.App
 
                 var endpointConfig = new UpdateServerEndpointConfiguration
                 {
-                    Mode = UpdateVerificationMode.HttpsStrict,
+                    Mode = UpdateVerificationMode.Manifest,
                     ManifestUrl = manifestUrl,
                     BaseDownloadUrl = baseDownloadUrl
                 };

@@ -123,7 +123,10 @@ namespace CyteZa.Launcher.App
                     {
                         // An optional second argument names the screenshot folder. If it is
                         // missing or blank, reports/screenshots under the base directory is used.
-                        return RunLightAutopatchValidation(args.Length >= 2 && !string.IsNullOrWhiteSpace(args[1]) ? args[1] : Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots"), pathResolver, logger);
+                        // --capture-screenshots first renders the lab visual evidence into it.
+                        string screenshotDir = args.Length >= 2 && !string.IsNullOrWhiteSpace(args[1]) ? args[1] : Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
+                        if (string.Equals(args[0], "--capture-screenshots", StringComparison.OrdinalIgnoreCase)) CaptureLabVisualEvidence(screenshotDir, pathResolver, logger);
+                        return RunLightAutopatchValidation(screenshotDir, pathResolver, logger);
                     }
 
                     if (string.Equals(args[0], "--test-https-live", StringComparison.OrdinalIgnoreCase))
@@ -241,7 +244,7 @@ namespace CyteZa.Launcher.App
                     }
 
                     // If no candidate exists, the client working directory is left unset. The view
-                    // model below still receives true for isCustomEndpointLoaded.
+                    // model below still receives true for preserveExplicitClientDir.
                     if (Directory.Exists(resolvedClientDir))
                     {
                         pathResolver.SetClientWorkingDirectory(resolvedClientDir);
@@ -337,7 +340,7 @@ namespace CyteZa.Launcher.App
 
                     var endpointConfigOrch = new UpdateServerEndpointConfiguration
                     {
-                        Mode = UpdateVerificationMode.Https,
+                        Mode = UpdateVerificationMode.Manifest,
                         ManifestUrl = manifestUrl,
                         BaseDownloadUrl = baseDownloadUrl,
                         Channel = normalizedChannel,
@@ -369,7 +372,7 @@ namespace CyteZa.Launcher.App
                     cachePath: newsCachePath);
 
                 logger.Info("AppStartup", "Criando MainViewModel...");
-                var mainViewModel = new MainViewModel(pathResolver, logger, updateOrchestrator, serverStatusService, newsService, undoPatchProvider: null, isCustomEndpointLoaded: !string.IsNullOrWhiteSpace(clientDir));
+                var mainViewModel = new MainViewModel(pathResolver, logger, updateOrchestrator, serverStatusService, newsService, preserveExplicitClientDir: !string.IsNullOrWhiteSpace(clientDir));
 
                 logger.Info("AppStartup", "Criando MainWindow...");
                 var mainWindow = new MainWindow(mainViewModel);

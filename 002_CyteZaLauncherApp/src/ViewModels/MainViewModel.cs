@@ -151,7 +151,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             : "MODO A: ANÁLISE DRY-RUN";
 
     public bool IsModeAActive => _currentExecutionMode == LabExecutionMode.DryRunAnalysis;
-    public bool IsModeBActive => _currentExecutionMode == LabExecutionMode.SyntheticApply;
+    public bool IsModeBActive => _currentExecutionMode == LabExecutionMode.SyntheticWritableClientModeB;
 
     public string HeaderModeBadgeText => "SEASON 21 PART 1-2";
     public string HeaderSecurityStatusText => Strings.HeaderSecurityStatus;
@@ -1151,9 +1151,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Clears the dry-run lock and cancels any running operation. Server status is then refreshed
-    /// before the check, so the maintenance flag read by the prerequisites is current.
+    /// before the check, so the maintenance flag read by the prerequisites is current. Returns the
+    /// orchestrator's result, or false when the check was not run, was cancelled or failed.
     /// </summary>
-    public async Task RunCheckUpdatesAsync()
+    public async Task<bool> RunCheckUpdatesAsync()
     {
         _isDryRunReadOnlyMode = false;
         CancelOperationInternal();
@@ -1180,7 +1181,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             ProgressValue = 0;
             IsProgressIndeterminate = false;
             SyncPlayButtonWithCurrentState();
-            return;
+            return false;
         }
 
         // A new source is created for each run; the previous one was cancelled and disposed by
@@ -1190,7 +1191,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         try
         {
-            await _updateOrchestrator.CheckAndApplyUpdatesAsync(progress, _operationCts.Token);
+            return await _updateOrchestrator.CheckAndApplyUpdatesAsync(progress, _operationCts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -1211,13 +1212,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // Other failures are only logged; the UI keeps the last snapshot that was applied.
             _logger.Error("MainViewModel", "Erro ao executar atualização: " + ex.Message, ex);
         }
+        return false;
     }
 
     /// <summary>
     /// Same gate as RunCheckUpdatesAsync, but with the real-client protection message. Only
-    /// cancellation is handled here; other exceptions reach the caller.
+    /// cancellation is handled here; other exceptions reach the caller. A repair that is not run or
+    /// is cancelled returns a report that did not succeed.
     /// </summary>
-    public async Task RunRepairAsync()
+    public async Task<RepairReport> RunRepairAsync()
     {
         _isDryRunReadOnlyMode = false;
         CancelOperationInternal();
@@ -1241,7 +1244,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             ProgressValue = 0;
             IsProgressIndeterminate = false;
             SyncPlayButtonWithCurrentState();
-            return;
+            return new RepairReport { SummaryMessage = StatusDetailText };
         }
 
         _operationCts = new CancellationTokenSource();
@@ -1253,10 +1256,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // The repair result's summary replaces whatever detail text the last progress snapshot
             // left.
             StatusDetailText = result.SummaryMessage;
+            return result;
         }
         catch (OperationCanceledException)
         {
             CancelOperationInternal();
+            return new RepairReport { SummaryMessage = Strings.StateOperationCancelled };
         }
     }
 
@@ -2153,6 +2158,18 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
+    /// Applies an official server status built from the given values, as a status query would.
+    /// </summary>
+    public void SimulateOfficialStatus(int activePlayers, bool isConnectServerOnline, bool isServerOnline, bool isMaintenance) =>
+        ApplyServerStatus(new ServerClusterStatus
+        {
+            State = isMaintenance ? ServerAvailabilityState.Maintenance : isServerOnline ? ServerAvailabilityState.Online : ServerAvailabilityState.Unavailable,
+            IsMaintenanceMode = isMaintenance,
+            IsConnectServerOnline = isConnectServerOnline,
+            ActivePlayers = activePlayers
+        });
+
+    /// <summary>
     /// Callers reach this through RunOnUi, except RefreshServerStatus and SetLanguage, which call
     /// it on their own thread. A null status is shown as unavailable. A maintenance state shows the
     /// banner, and that banner makes CheckPlaytestPrerequisites fail.
@@ -2396,7 +2413,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public void SwitchToModeB()
     {
         _isDryRunReadOnlyMode = false;
-        CurrentExecutionMode = LabExecutionMode.SyntheticApply;
+        CurrentExecutionMode = LabExecutionMode.SyntheticWritableClientModeB;
         SyncPlayButtonWithCurrentState();
     }
 
@@ -2519,7 +2536,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             if (!Directory.Exists(targetDir) || Directory.GetFiles(targetDir, "*.*", SearchOption.AllDirectories).Length == 0)
             {
                 var fixtureFactory = new SyntheticClientFixtureFactory(539365408);
-                await fixtureFactory.GenerateScenarioAsync(targetDir, SyntheticFixtureProfile.Standard, SyntheticScenario.CleanInstall, CancellationToken.None);
+                await fixtureFactory.GenerateScenarioAsync(targetDir, SyntheticFixtureProfile.Standard, SyntheticScenario.Clean, CancellationToken.None);
             }
 
             var manifestGenerator = new SyntheticManifestGenerator();
@@ -2599,7 +2616,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 string badgeColor = "#00E5FF";
                 if (op.Action == PlannedUpdateAction.Download) badgeColor = "#D4AF37";
                 else if (op.Action == PlannedUpdateAction.Replace) badgeColor = "#00E5FF";
-                else if (op.Action == PlannedUpdateAction.Preserve) badgeColor = "#81C784";
+                else if (op.Action == PlannedUpdateAction.SkipProtected) badgeColor = "#81C784";
                 else if (op.Action == PlannedUpdateAction.Block) badgeColor = "#EF5350";
 
                 // The expected size is shown when positive, otherwise the current local size.

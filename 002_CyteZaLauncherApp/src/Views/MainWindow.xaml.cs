@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using CyteZa.Launcher.App.ViewModels;
-using CyteZa.Launcher.App.Services;
 
 namespace CyteZa.Launcher.App.Views
 {
