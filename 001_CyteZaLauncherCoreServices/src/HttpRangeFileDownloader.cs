@@ -30,18 +30,18 @@ public sealed class HttpRangeFileDownloader : IHttpRangeFileDownloader
     private readonly bool _enableSimulationCorruption;
     private readonly bool _logIoDiagnostics;
 
+    /// <param name="logIoDiagnostics">Registra cada troca HTTP (status, intervalo, bytes) no log;
+    /// sem logger informado, usa um LabLogger padrão.</param>
     /// <param name="enableSimulationCorruption">Somente laboratório: a primeira transferência de
     /// cada arquivo com hash esperado tem um byte invertido antes da verificação, para provar que
     /// o SHA-256 a rejeita e que o arquivo é baixado de novo do byte 0.</param>
-    /// <param name="logIoDiagnostics">Registra cada troca HTTP (status, intervalo, bytes) no log;
-    /// sem logger informado, usa um LabLogger padrão.</param>
     public HttpRangeFileDownloader(
         HttpClient? httpClient,
         IAuthorizedOriginsPolicy originsPolicy,
         ISha256Verifier sha256Verifier,
         ILabLogger? logger = null,
-        bool enableSimulationCorruption = false,
-        bool logIoDiagnostics = false)
+        bool logIoDiagnostics = false,
+        bool enableSimulationCorruption = false)
     {
         // Without a caller's client, redirects are followed here so each hop can be authorized.
         _httpClient = httpClient ?? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });

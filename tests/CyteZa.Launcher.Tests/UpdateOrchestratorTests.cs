@@ -16,7 +16,7 @@ public class UpdateOrchestratorTests
     private static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 
     private static Task<DownloadResult> DownloadAsync(LocalTestHttpServer server, string staging, byte[] expected, bool simulateCorruption = false) =>
-        new HttpRangeFileDownloader(null, new AuthorizedOriginsPolicy(), new RealStreamingSha256Verifier(), null, simulateCorruption)
+        new HttpRangeFileDownloader(null, new AuthorizedOriginsPolicy(), new RealStreamingSha256Verifier(), null, enableSimulationCorruption: simulateCorruption)
             .DownloadFileWithRangeResumeAsync(new DownloadRequest
             {
                 RelativePath = "Data/f.bin",
