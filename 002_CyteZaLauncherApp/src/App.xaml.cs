@@ -294,7 +294,7 @@ namespace CyteZa.Launcher.App
                 }
                 else
                 {
-                    if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out var parsedManifest) && string.Equals(parsedManifest.Host, "download.gamepatch.example", StringComparison.OrdinalIgnoreCase))
+                    if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out var parsedManifest) && string.Equals(parsedManifest.Host, "download.cyteza.example", StringComparison.OrdinalIgnoreCase))
                     {
                         isDefaultProdManifest = true;
                     }

@@ -19,8 +19,8 @@ public static class LauncherUpdateChannels
     /// </summary>
     public const long AutoApplyThresholdBytes = 100L * 1024L * 1024L;
 
-    public const string ReleaseManifestUrl = "https://download.example/updates/release/manifest.json";
-    public const string HomologManifestUrl = "https://download.example/updates/homolog/manifest.json";
+    public const string ReleaseManifestUrl = "https://download.cyteza.example/updates/release/manifest.json";
+    public const string HomologManifestUrl = "https://download.cyteza.example/updates/homolog/manifest.json";
 
     /// <summary>
     /// Trims and compares case-insensitively. "homolog", "homologation" and "staging" map to
