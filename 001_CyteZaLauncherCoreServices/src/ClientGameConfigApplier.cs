@@ -297,7 +297,7 @@ namespace CyteZa.Launcher.Core.Services
         /// <summary>
         /// Grava a string garantindo atomicidade via (write .tmp -> move/replace) com contenção de conflitos EBUSY retry.
         /// </summary>
-        private static async Task WriteFileAtomicallyAsync(string targetFilePath, string content, Encoding encoding, CancellationToken cancellationToken)
+        internal static async Task WriteFileAtomicallyAsync(string targetFilePath, string content, Encoding encoding, CancellationToken cancellationToken)
         {
             string? dir = Path.GetDirectoryName(targetFilePath);
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))

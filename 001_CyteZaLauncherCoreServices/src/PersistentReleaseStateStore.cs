@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -58,15 +59,11 @@ public sealed class PersistentReleaseStateStore : IPersistentReleaseStateStore
         return state;
     }
 
-    public async Task SaveStateAsync(string clientRootDir, LocalReleaseState state, CancellationToken cancellationToken = default)
-    {
-        var path = GetStatePath(clientRootDir);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        // Replaced in one rename, so a crash keeps either the old or the new state.
-        var tempPath = path + ".tmp";
-        await File.WriteAllBytesAsync(tempPath, JsonSerializer.SerializeToUtf8Bytes(state, JsonOptions), cancellationToken).ConfigureAwait(false);
-        File.Move(tempPath, path, overwrite: true);
-    }
+    /// <summary>
+    /// Replaced in one rename, so a crash keeps either the old or the new state.
+    /// </summary>
+    public Task SaveStateAsync(string clientRootDir, LocalReleaseState state, CancellationToken cancellationToken = default) =>
+        ClientGameConfigApplier.WriteFileAtomicallyAsync(GetStatePath(clientRootDir), JsonSerializer.Serialize(state, JsonOptions), new UTF8Encoding(false), cancellationToken);
 
     private static string GetStatePath(string clientRootDir) =>
         Path.Combine(Path.GetFullPath(clientRootDir), ".backup", StateFileName);

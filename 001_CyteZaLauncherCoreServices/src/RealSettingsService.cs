@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using CyteZa.Launcher.Contracts;
 
@@ -38,24 +39,6 @@ public sealed class RealSettingsService : ISettingsStorageService
     /// Grava num arquivo temporário ao lado do destino e depois o substitui, para que uma falha
     /// no meio nunca deixe o arquivo de configurações pela metade.
     /// </summary>
-    public async Task SaveSettingsAsync(LauncherSettingsContract settings, CancellationToken cancellationToken)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(StorageFilePath)!);
-        string tmpPath = StorageFilePath + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
-        try
-        {
-            await using (var stream = File.Create(tmpPath))
-            {
-                await JsonSerializer.SerializeAsync(stream, settings, _jsonOptions, cancellationToken).ConfigureAwait(false);
-            }
-            File.Move(tmpPath, StorageFilePath, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(tmpPath))
-            {
-                try { File.Delete(tmpPath); } catch { }
-            }
-        }
-    }
+    public Task SaveSettingsAsync(LauncherSettingsContract settings, CancellationToken cancellationToken) =>
+        ClientGameConfigApplier.WriteFileAtomicallyAsync(StorageFilePath, JsonSerializer.Serialize(settings, _jsonOptions), new UTF8Encoding(false), cancellationToken);
 }

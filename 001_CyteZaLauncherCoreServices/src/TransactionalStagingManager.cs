@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -318,11 +319,8 @@ public sealed class TransactionalStagingManager : ITransactionalStagingManager
     {
         Directory.CreateDirectory(journal.BackupDirectory);
         journal.FullJournalChecksumSha256 = ComputeJournalChecksum(journal);
-        var path = Path.Combine(journal.BackupDirectory, JournalFileName);
         // Written beside the journal and renamed over it, so a crash never leaves half a journal.
-        var tempPath = path + ".tmp";
-        await File.WriteAllBytesAsync(tempPath, JsonSerializer.SerializeToUtf8Bytes(journal, JsonOptions), cancellationToken).ConfigureAwait(false);
-        File.Move(tempPath, path, overwrite: true);
+        await ClientGameConfigApplier.WriteFileAtomicallyAsync(Path.Combine(journal.BackupDirectory, JournalFileName), JsonSerializer.Serialize(journal, JsonOptions), new UTF8Encoding(false), cancellationToken).ConfigureAwait(false);
     }
 
     private static async Task<UpdateTransactionJournal> LoadJournalAsync(string path, CancellationToken cancellationToken)
