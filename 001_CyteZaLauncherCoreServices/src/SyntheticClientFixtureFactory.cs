@@ -16,7 +16,7 @@ namespace CyteZa.Launcher.Core.Services;
 /// Calls the handler directly on the reporting thread instead of posting to a captured
 /// synchronization context as Progress&lt;T&gt; does. Handlers therefore run before Report returns.
 /// </summary>
-internal sealed class SyncProgress<T> : IProgress<T>
+public sealed class SyncProgress<T> : IProgress<T>
 {
     private readonly Action<T> _handler;
 

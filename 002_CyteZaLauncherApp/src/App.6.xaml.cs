@@ -177,10 +177,9 @@ namespace CyteZa.Launcher.App
 
                 // Tentar executar CheckAndApplyUpdatesAsync
                 CyteZa.Launcher.Contracts.UpdateProgressSnapshot? lastSnapshot = null;
-                // Progress<T> delivers reports through the synchronization context captured when
-                // it is constructed. lastSnapshot therefore holds only the most recent report
-                // delivered so far, not a log of every state.
-                var progress = new Progress<CyteZa.Launcher.Contracts.UpdateProgressSnapshot>(s => lastSnapshot = s);
+                // Reports are delivered on the reporting thread before the call returns, so
+                // lastSnapshot holds the last state reported, not a log of every state.
+                var progress = new SyncProgress<CyteZa.Launcher.Contracts.UpdateProgressSnapshot>(s => lastSnapshot = s);
 
                 // The async call runs through Task.Run before blocking on GetResult. Its
                 // continuations then resume on the thread pool instead of waiting on the blocked

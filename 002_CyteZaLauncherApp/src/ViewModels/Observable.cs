@@ -70,6 +70,15 @@ namespace CyteZa.Launcher.App.ViewModels
 
         public void Execute(object? parameter) => _execute(parameter);
 
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+        /// <summary>
+        /// Bound controls may only be touched on their dispatcher thread, so a raise from another
+        /// thread is posted there.
+        /// </summary>
+        public void RaiseCanExecuteChanged()
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher != null && !dispatcher.CheckAccess()) dispatcher.BeginInvoke(RaiseCanExecuteChanged);
+            else CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+        }
     }
 }
