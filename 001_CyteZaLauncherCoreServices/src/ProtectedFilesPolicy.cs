@@ -9,8 +9,6 @@ namespace CyteZa.Launcher.Core.Services;
 /// </summary>
 public sealed class ProtectedFilesPolicy : IProtectedFilesPolicy
 {
-    private const string LabMarkerFileName = "LAB_CLIENT_MARKER.json";
-
     private static readonly string[] DefaultProtectedFiles =
     {
         "LauncherOption.if",
@@ -71,7 +69,7 @@ public sealed class ProtectedFilesPolicy : IProtectedFilesPolicy
     public bool IsCriticalFileProtectedFromUnsafeUpdate(string relativePath)
     {
         return IsProtectedPersonalPath(relativePath) ||
-               string.Equals(Normalize(relativePath), LabMarkerFileName, StringComparison.OrdinalIgnoreCase);
+               string.Equals(Normalize(relativePath), SyntheticClientFixtureFactory.MarkerFileName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -26,7 +26,6 @@ namespace CyteZa.Launcher.Core.Services;
 public sealed class RealUpdateOrchestrator : IUpdateOrchestrator
 {
     private const string Component = "UpdateOrchestrator";
-    private const string LabMarkerFileName = "LAB_CLIENT_MARKER.json";
     private static readonly LauncherLocalizedStrings Texts = LauncherI18n.GetStrings(LauncherI18n.Por);
 
     private readonly IManifestSecurityService _manifestSecurity;
@@ -153,7 +152,7 @@ public sealed class RealUpdateOrchestrator : IUpdateOrchestrator
         if ((isLabRun || _endpointConfiguration.Mode == UpdateVerificationMode.LocalLab) && LooksLikeUnmarkedRealClient(root))
         {
             return Fail(progress, report, LauncherUpdateState.SecurityError, Texts.StateRealClientProtection,
-                $"Manifesto de laboratório recusado: '{root}' parece uma instalação real (sem {LabMarkerFileName}); nenhum arquivo foi alterado.");
+                $"Manifesto de laboratório recusado: '{root}' parece uma instalação real (sem {SyntheticClientFixtureFactory.MarkerFileName}); nenhum arquivo foi alterado.");
         }
 
         UpdateTransactionJournal? journal = null;
@@ -432,7 +431,7 @@ public sealed class RealUpdateOrchestrator : IUpdateOrchestrator
     private static bool LooksLikeUnmarkedRealClient(string root) =>
         (File.Exists(Path.Combine(root, "Main.exe")) || File.Exists(Path.Combine(root, "StartGame.exe"))) &&
         Directory.Exists(Path.Combine(root, "Data")) &&
-        !File.Exists(Path.Combine(root, LabMarkerFileName));
+        !File.Exists(Path.Combine(root, SyntheticClientFixtureFactory.MarkerFileName));
 
     private static bool IsRunningLauncher(string root, ManifestFileItemV2 file) =>
         !string.IsNullOrEmpty(Environment.ProcessPath) &&

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace CyteZa.Launcher.Tests;
 
 /// <summary>Pasta temporária apagada ao fim do teste.</summary>
@@ -11,4 +13,17 @@ public sealed class TempDir : IDisposable
     {
         try { Directory.Delete(Path, true); } catch (IOException) { }
     }
+}
+
+/// <summary>Conteúdo determinístico (Random com semente, como os modos de autoteste) e seu SHA-256.</summary>
+public static class TestData
+{
+    public static byte[] Bytes(int seed, int size)
+    {
+        var data = new byte[size];
+        new Random(seed).NextBytes(data);
+        return data;
+    }
+
+    public static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 }

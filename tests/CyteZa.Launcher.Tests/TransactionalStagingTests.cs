@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using CyteZa.Launcher.Contracts;
 using CyteZa.Launcher.Core.Services;
 
@@ -6,14 +5,9 @@ namespace CyteZa.Launcher.Tests;
 
 public class TransactionalStagingTests
 {
-    private static byte[] Bytes(int seed, int size)
-    {
-        var b = new byte[size];
-        new Random(seed).NextBytes(b);
-        return b;
-    }
+    private static byte[] Bytes(int seed, int size) => TestData.Bytes(seed, size);
 
-    private static string Sha(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
+    private static string Sha(byte[] b) => TestData.Sha(b);
 
     private static string ShaOf(string path) => Sha(File.ReadAllBytes(path));
 

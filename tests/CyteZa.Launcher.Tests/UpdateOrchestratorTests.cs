@@ -6,14 +6,9 @@ namespace CyteZa.Launcher.Tests;
 
 public class UpdateOrchestratorTests
 {
-    private static byte[] Bytes(int seed, int size)
-    {
-        var data = new byte[size];
-        new Random(seed).NextBytes(data);
-        return data;
-    }
+    private static byte[] Bytes(int seed, int size) => TestData.Bytes(seed, size);
 
-    private static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
+    private static string Sha(byte[] data) => TestData.Sha(data);
 
     private static Task<DownloadResult> DownloadAsync(LocalTestHttpServer server, string staging, byte[] expected, bool simulateCorruption = false) =>
         new HttpRangeFileDownloader(null, new AuthorizedOriginsPolicy(), new RealStreamingSha256Verifier(), null, enableSimulationCorruption: simulateCorruption)
