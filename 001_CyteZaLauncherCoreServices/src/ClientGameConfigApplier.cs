@@ -383,10 +383,10 @@ namespace CyteZa.Launcher.Core.Services
         private static async Task ApplySoundOptionIniAsync(string clientDirectory, bool soundEnabled, int soundVolume, bool musicEnabled, int musicVolume, CancellationToken cancellationToken)
         {
             string iniPath = Path.Combine(clientDirectory, "Data", "Sound", "Option.ini");
-            // Volumes arrive on a 0 to 10 scale: 7 becomes 0.7, 12 clamps to 1.0 and -3 to 0.0.
-            // Dividing an int by 10 leaves one decimal, so the "0.0" format loses nothing.
-            double sfxVol = Math.Clamp(soundVolume / 10.0, 0.0, 1.0);
-            double musicVol = Math.Clamp(musicVolume / 10.0, 0.0, 1.0);
+            // Volumes arrive as percentages: 30 becomes 0.3, 120 clamps to 1.0 and -3 to 0.0.
+            // The "0.0" format rounds to one decimal, so 55 is written as 0.6.
+            double sfxVol = Math.Clamp(soundVolume / 100.0, 0.0, 1.0);
+            double musicVol = Math.Clamp(musicVolume / 100.0, 0.0, 1.0);
             // Master mute only when both channels are off. MasterVolume is then 0.0, otherwise
             // 1.0.
             bool masterMute = (!soundEnabled && !musicEnabled);
@@ -511,9 +511,9 @@ namespace CyteZa.Launcher.Core.Services
                     key.SetValue("ResolutionA", resolution.DevModeIndex, RegistryValueKind.DWord);
                     key.SetValue("SoundOnOff", soundEnabled ? 1 : 0, RegistryValueKind.DWord);
                     key.SetValue("MusicOnOff", musicEnabled ? 1 : 0, RegistryValueKind.DWord);
-                    // The registry keeps the 0 to 9 step while Option.ini gets the fraction. A
-                    // volume of 10 is stored here as 9 but as 1.0 in Option.ini.
-                    key.SetValue("VolumeLevel", Math.Clamp(soundVolume, 0, 9), RegistryValueKind.DWord);
+                    // The registry keeps the 0 to 9 step (tens of percent) while Option.ini gets the
+                    // fraction. A volume of 100 % is stored here as 9 but as 1.0 in Option.ini.
+                    key.SetValue("VolumeLevel", Math.Clamp(soundVolume / 10, 0, 9), RegistryValueKind.DWord);
                     key.SetValue("ColorDepth", 1, RegistryValueKind.DWord);
 
                     // Substituir ou remover a conta no registro conforme 'LembrarConta'

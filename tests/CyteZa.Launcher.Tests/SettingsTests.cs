@@ -13,9 +13,9 @@ public class SettingsTests
         IsWindowMode = false,
         IsFullscreenMode = true,
         SoundEffectsEnabled = true,
-        SoundEffectsVolume = 7,
+        SoundEffectsVolume = 30,
         MusicEnabled = false,
-        MusicVolume = 4,
+        MusicVolume = 55,
         LanguageCode = "Por",
         LanguageDisplay = "Português",
         ClientFolderPresentationOnly = "client",
@@ -53,7 +53,7 @@ public class SettingsTests
         Assert.False(prefs.RootElement.GetProperty("MusicOn").GetBoolean());
         string sound = File.ReadAllText(Path.Combine(clientDir, "Data", "Sound", "Option.ini"));
         Assert.Contains("\"ChannelMutes\" : [ false, true, false ]", sound);
-        Assert.Contains("\"ChannelVolumes\" : [ 0.7, 0.4, 0.0 ]", sound);
+        Assert.Contains("\"ChannelVolumes\" : [ 0.3, 0.6, 0.0 ]", sound);
     }
 
     [Fact]

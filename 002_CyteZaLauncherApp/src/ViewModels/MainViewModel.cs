@@ -1341,7 +1341,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                     selectedResolution,
                     cfgPlay?.IsWindowMode ?? true,
                     cfgPlay?.SoundEffectsEnabled ?? true,
-                    cfgPlay?.SoundEffectsVolume ?? 7,
+                    cfgPlay?.SoundEffectsVolume ?? 70,
                     cfgPlay?.MusicEnabled ?? false,
                     cfgPlay?.MusicVolume ?? 0,
                     cfgPlay?.SavedAccountUsername,
