@@ -218,13 +218,13 @@ public sealed class RealUpdateOrchestrator : IUpdateOrchestrator
 
                 for (int i = 0; i < journal.Entries.Count; i++)
                 {
+                    await _stagingManager.ApplyTransactionFileAsync(journal, journal.Entries[i], cancellationToken).ConfigureAwait(false);
                     var applying = GetSnapshotForState(LauncherUpdateState.ApplyingUpdate);
                     applying.CurrentFileName = journal.Entries[i].RelativePath;
-                    applying.CompletedFiles = i;
+                    applying.CompletedFiles = i + 1;
                     applying.TotalFiles = journal.Entries.Count;
-                    applying.Percentage = i * 100.0 / journal.Entries.Count;
+                    applying.Percentage = (i + 1) * 100.0 / journal.Entries.Count;
                     progress?.Report(applying);
-                    await _stagingManager.ApplyTransactionFileAsync(journal, journal.Entries[i], cancellationToken).ConfigureAwait(false);
                 }
                 await _stagingManager.CommitTransactionAsync(journal, cancellationToken).ConfigureAwait(false);
 

@@ -175,6 +175,8 @@ public class UpdateOrchestratorTests
 
         Assert.Equal(newText, File.ReadAllBytes(rig.File("Data/Local/Eng/text.bmd")));
         Assert.Contains(progress, s => s.State == LauncherUpdateState.Downloading && s.Percentage > 0 && s.IsActiveOperation && !s.IsPlayEnabled);
+        var applied = progress.Last(s => s.State == LauncherUpdateState.ApplyingUpdate);
+        Assert.Equal((100.0, 1, 1), (applied.Percentage, applied.CompletedFiles, applied.TotalFiles));
         Assert.Equal(LauncherUpdateState.Completed, progress[^1].State);
         Assert.Empty(Directory.GetFiles(rig.File(".staging"), "*", SearchOption.AllDirectories));
 
