@@ -130,12 +130,13 @@ public sealed class AuthorizedOriginsPolicy : IAuthorizedOriginsPolicy
     /// <param name="isLabMode">Se true, bloqueia os hosts proibidos e aceita apenas hosts locais ou explicitamente permitidos.</param>
     public bool IsRedirectAuthorized(Uri originalUri, Uri redirectUri, bool isLabMode = true)
     {
-        if (redirectUri == null)
+        if (redirectUri == null || (!redirectUri.IsAbsoluteUri && originalUri?.IsAbsoluteUri != true))
         {
             return false;
         }
 
-        // Only the redirect target is judged; the original URI does not affect the result.
-        return IsOriginAuthorized(redirectUri, isLabMode);
+        // Only the redirect target is judged. A relative Location is first resolved against the
+        // original URI.
+        return IsOriginAuthorized(redirectUri.IsAbsoluteUri ? redirectUri : new Uri(originalUri!, redirectUri), isLabMode);
     }
 }

@@ -92,7 +92,7 @@ public sealed class ClientFileInventoryService : IClientFileInventoryService
 
                     sha256Hex = Convert.ToHexStringLower(sha256.GetHashAndReset());
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // A failed read still lists the item, with a marker hash and size 0.
                     isReadable = false;
@@ -317,8 +317,8 @@ public sealed class ClientFileInventoryService : IClientFileInventoryService
         {
             foreach (var item in inventory.Items)
             {
-                // Valores textuais entre aspas
-                csv.AppendLine($"\"{item.RelativePath}\",{item.FileSize},\"{item.Sha256}\",{item.ProtectionClass},{item.IsReadable},{item.IsReparsePoint},\"{item.ErrorMessage}\"");
+                // Valores textuais entre aspas, com aspas internas duplicadas
+                csv.AppendLine($"\"{item.RelativePath.Replace("\"", "\"\"")}\",{item.FileSize},\"{item.Sha256}\",{item.ProtectionClass},{item.IsReadable},{item.IsReparsePoint},\"{item.ErrorMessage?.Replace("\"", "\"\"")}\"");
             }
         }
 

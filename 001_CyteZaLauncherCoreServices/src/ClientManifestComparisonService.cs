@@ -321,7 +321,7 @@ public sealed class ClientManifestComparisonService : IClientManifestComparisonS
         result.ExtraCount = extra;
         result.ProtectedCount = protectedCount;
         result.UnsafeCount = unsafeCount;
-        result.HasPolicyConflicts = unsafeCount > 0;
+        result.HasPolicyConflicts |= unsafeCount > 0;
 
         return result;
     }

@@ -274,8 +274,9 @@ public sealed class LabSyntheticHttpServerHost : ILabSyntheticHttpServerHost, ID
         }
 
         // Without this the method would complete synchronously. It adds one asynchronous step
-        // after all the work is done.
-        await Task.Yield();
+        // after all the work is done, continuing on the thread pool rather than on the caller's
+        // context, so the blocking DeployProfile cannot deadlock on a UI thread.
+        await Task.CompletedTask.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
 
         return manifest;
     }

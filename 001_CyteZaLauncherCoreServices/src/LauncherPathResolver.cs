@@ -262,18 +262,18 @@ namespace CyteZa.Launcher.Core.Services
                 string upperNormalized = normalized.ToUpperInvariant();
 
                 // Check for \builds\ or /builds/
-                int buildsIndex = upperNormalized.IndexOf("\\BUILDS", StringComparison.OrdinalIgnoreCase);
-                // Both separator styles are searched. Matching is by name prefix, so "\PUBLISH"
-                // also covers "\publish-optimized".
-                if (buildsIndex < 0) buildsIndex = upperNormalized.IndexOf("/BUILDS", StringComparison.OrdinalIgnoreCase);
+                int buildsIndex = upperNormalized.IndexOf("\\BUILDS\\", StringComparison.OrdinalIgnoreCase);
+                // Both separator styles are searched. builds and lab must be whole folder names;
+                // publish is matched by name prefix, so "\PUBLISH" also covers "\publish-optimized".
+                if (buildsIndex < 0) buildsIndex = upperNormalized.IndexOf("/BUILDS/", StringComparison.OrdinalIgnoreCase);
 
                 // Check for \publish or /publish
                 int publishIndex = upperNormalized.IndexOf("\\PUBLISH", StringComparison.OrdinalIgnoreCase);
                 if (publishIndex < 0) publishIndex = upperNormalized.IndexOf("/PUBLISH", StringComparison.OrdinalIgnoreCase);
 
                 // Check for \lab or /lab (which implies running inside a testbench sibling folder)
-                int labIndex = upperNormalized.IndexOf("\\LAB", StringComparison.OrdinalIgnoreCase);
-                if (labIndex < 0) labIndex = upperNormalized.IndexOf("/LAB", StringComparison.OrdinalIgnoreCase);
+                int labIndex = upperNormalized.IndexOf("\\LAB\\", StringComparison.OrdinalIgnoreCase);
+                if (labIndex < 0) labIndex = upperNormalized.IndexOf("/LAB/", StringComparison.OrdinalIgnoreCase);
 
                 // Priority is builds, then publish, then lab, regardless of where each appears.
                 // Index 0 counts as no match, so the base is never cut to an empty string.

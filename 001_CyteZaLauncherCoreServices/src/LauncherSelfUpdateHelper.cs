@@ -41,6 +41,8 @@ public static class LauncherSelfUpdateHelper
 
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        // cmd reads the following lines as UTF-8 only after this, so non-ASCII paths survive.
+        sb.AppendLine("chcp 65001 >NUL");
         sb.AppendLine("setlocal EnableExtensions");
         sb.AppendLine($"set \"PID_WAIT={currentProcessId}\"");
         sb.AppendLine($"set \"TARGET_EXE={targetExePath}\"");

@@ -127,8 +127,8 @@ public sealed class LocalTestHttpServer : IDisposable
     }
 
     /// <summary>
-    /// Keys always start with "/" and are matched case-insensitively against
-    /// Request.Url.AbsolutePath, which keeps percent-encoding.
+    /// Keys always start with "/" and are matched case-insensitively against the unescaped
+    /// Request.Url.AbsolutePath.
     /// </summary>
     private readonly ConcurrentDictionary<string, byte[]> _hostedFiles = new(StringComparer.OrdinalIgnoreCase);
 
@@ -254,7 +254,7 @@ public sealed class LocalTestHttpServer : IDisposable
                 await Task.Delay(SimulateDelayBeforeResponseMs).ConfigureAwait(false);
             }
 
-            string reqUrl = context.Request.Url!.AbsolutePath;
+            string reqUrl = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath);
 
             // 1. Redirection Chain Handling
             if (!string.IsNullOrWhiteSpace(SimulateRedirectUrl) || RedirectCountRemaining > 0)
@@ -453,7 +453,9 @@ public sealed class LocalTestHttpServer : IDisposable
         }
         catch
         {
-            // Suppress serving errors
+            // A serving error aborts the connection, so the client sees it at once instead of
+            // waiting for its timeout.
+            context.Response.Abort();
         }
     }
 

@@ -42,6 +42,10 @@ public class DryRunAnalysisTests
         using var json = JsonDocument.Parse(File.ReadAllText(System.IO.Path.Combine(reports.Path, "dry_run_analysis.json")));
         Assert.Equal("RUN-TEST", json.RootElement.GetProperty("RunId").GetString());
         Assert.Contains("`Data/Effect/Effect.bmd` | `Download`", File.ReadAllText(System.IO.Path.Combine(reports.Path, "dry_run_analysis.md")));
+
+        // An incomplete inventory (here of a folder that does not exist) stays a conflict that blocks the plan.
+        var incomplete = await new ClientFileInventoryService().BuildInventoryAsync(dir.Combine("absent"));
+        Assert.True(new ClientManifestComparisonService().CompareInventoryWithManifest(incomplete, manifest, new ProtectedFilesPolicy()).HasPolicyConflicts);
     }
 
     [Fact]

@@ -68,6 +68,28 @@ public class ManifestSecurityTests
     }
 
     [Fact]
+    public void LabServerHost_DeployProfile_ReturnsOnAThreadWhoseContextIsBlocked()
+    {
+        using var dir = new TempDir();
+        using var host = new LabSyntheticHttpServerHost(dir.Path);
+        var caller = new Thread(() =>
+        {
+            // Like a UI thread blocked in the call: nothing posted to its context ever runs.
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            host.DeployProfile(SyntheticFixtureProfile.Small, writeToDisk: false);
+        }) { IsBackground = true };
+        caller.Start();
+
+        Assert.True(caller.Join(TimeSpan.FromSeconds(30)));
+        Assert.NotNull(host.CurrentDeployedManifest);
+    }
+
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
     public async Task LabServerHost_ServesSignedManifestOverLoopbackThatValidates()
     {
         using var dir = new TempDir();

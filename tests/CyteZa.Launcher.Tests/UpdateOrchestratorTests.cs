@@ -10,12 +10,12 @@ public class UpdateOrchestratorTests
 
     private static string Sha(byte[] data) => TestData.Sha(data);
 
-    private static Task<DownloadResult> DownloadAsync(LocalTestHttpServer server, string staging, byte[] expected, bool simulateCorruption = false) =>
+    private static Task<DownloadResult> DownloadAsync(LocalTestHttpServer server, string staging, byte[] expected, bool simulateCorruption = false, string name = "f.bin") =>
         new HttpRangeFileDownloader(null, new AuthorizedOriginsPolicy(), new RealStreamingSha256Verifier(), null, enableSimulationCorruption: simulateCorruption)
             .DownloadFileWithRangeResumeAsync(new DownloadRequest
             {
                 RelativePath = "Data/f.bin",
-                SourceUri = server.GetFileUrl("f.bin"),
+                SourceUri = server.GetFileUrl(name),
                 StagingTargetFile = staging,
                 ExpectedSizeBytes = expected.Length,
                 ExpectedSha256Hex = Sha(expected)
@@ -52,6 +52,7 @@ public class UpdateOrchestratorTests
     [InlineData("wrong-range-total", true)]
     [InlineData("authorized-redirect", true)]
     [InlineData("simulated-corruption", true)]
+    [InlineData("name-with-space-and-accent", true)]
     [InlineData("always-416", false)]
     [InlineData("unauthorized-redirect", false)]
     [InlineData("bad-payload", false)]
@@ -61,7 +62,8 @@ public class UpdateOrchestratorTests
         using var server = new LocalTestHttpServer(0);
         byte[] payload = Bytes(2, 100_000);
         byte[] expected = fault == "bad-payload" ? Bytes(3, payload.Length) : payload;
-        server.RegisterFile(fault == "authorized-redirect" ? "target.dat" : "f.bin", payload);
+        string name = fault == "name-with-space-and-accent" ? "Tradução 01.bin" : "f.bin";
+        server.RegisterFile(fault == "authorized-redirect" ? "target.dat" : name, payload);
         switch (fault)
         {
             case "200-instead-of-206": server.IgnoreRangeHeaderAndServe200 = true; break;
@@ -76,7 +78,7 @@ public class UpdateOrchestratorTests
         string staging = dir.Combine("f.bin");
         File.WriteAllBytes(staging, payload[..30_000]);
 
-        var result = await DownloadAsync(server, staging, expected, fault == "simulated-corruption");
+        var result = await DownloadAsync(server, staging, expected, fault == "simulated-corruption", name);
 
         Assert.Equal(succeeds, result.Succeeded);
         if (succeeds)
@@ -87,6 +89,15 @@ public class UpdateOrchestratorTests
         {
             Assert.False(File.Exists(staging));
         }
+    }
+
+    [Fact]
+    public void RedirectPolicy_ResolvesARelativeLocationAgainstTheOriginalUri()
+    {
+        var policy = new AuthorizedOriginsPolicy();
+        var relative = new Uri("/patches/f.bin", UriKind.Relative);
+        Assert.True(policy.IsRedirectAuthorized(new Uri("http://127.0.0.1:8080/f.bin"), relative));
+        Assert.False(policy.IsRedirectAuthorized(new Uri("http://updates.invalid/f.bin"), relative));
     }
 
     private sealed class Snapshots : List<UpdateProgressSnapshot>, IProgress<UpdateProgressSnapshot>
