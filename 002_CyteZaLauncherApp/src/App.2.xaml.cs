@@ -73,7 +73,7 @@ public partial class App : System.Windows.Application
         File.WriteAllText(Path.Combine(syntheticClientRoot, "LAB_CLIENT_MARKER.json"), "{\"marker\":\"CYTEZA_SYNTHETIC_LAB_FIXTURE\",\"marker_type\":\"CYTEZA_SYNTHETIC_LAB_FIXTURE\"}");
 
         // Setup Local Test HTTP Server serving release payload under patches/ child path with throttle !
-        var server = new CyteZa.Launcher.Core.Services.LocalTestHttpServer(0);
+        using var server = new CyteZa.Launcher.Core.Services.LocalTestHttpServer(0);
         server.ThrottleChunkDelayMs = 15; // Keep transfer in motion long enough to capture active download progress
         // Payloads are registered under the manifest's relative paths below "patches/", the prefix
         // that becomes the base download URL.

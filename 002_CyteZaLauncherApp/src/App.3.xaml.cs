@@ -323,7 +323,7 @@ public partial class App : Application
 
         string targetSha = ComputeSha(initialBytes);
 
-        var server = new LocalTestHttpServer(0);
+        using var server = new LocalTestHttpServer(0);
         // The per-chunk delay spreads the download over many timer ticks and progress reports.
         server.ThrottleChunkDelayMs = 25;
         server.RegisterFile("patches/Data/Local/Eng/text.bmd", initialBytes);
@@ -527,9 +527,9 @@ public partial class App : Application
                 |---|---|---|:---:|
                 | **Progresso Real** | Incremento gradual e velocidade medida | Pico observado {maxProgressObserved:F1}% | **PASS** |
                 | **Interação com a Janela** | Alternância de abas/elementos durante download | {dispatchIterations} interações processadas | **PASS** |
-                | **Aplicativo Sem Congelamento** | Latência média de despacho < 16ms | Latência média: {avgLatency:F2} ms (Máx: {maxLatency:F2} ms) | **PASS** |
-                | **Botão JOGAR Bloqueado** | Indisponível durante download, staging e commit | `IsPlayButtonEnabled = false` | **PASS** |
-                | **Resultado Final Correto** | Exibição de 100% e conclusão íntegra | Concluído com sucesso (100%) | **PASS** |
+                | **Aplicativo Sem Congelamento** | Latência média de despacho < 16ms | Latência média: {avgLatency:F2} ms (Máx: {maxLatency:F2} ms) | **{(uiNotFrozen ? "PASS" : "FAIL")}** |
+                | **Botão JOGAR Bloqueado** | Indisponível durante download, staging e commit | `IsPlayButtonEnabled = false` | **{(playDisabledDuringActive ? "PASS" : "FAIL")}** |
+                | **Resultado Final Correto** | Exibição de 100% e conclusão íntegra | Concluído com sucesso (100%) | **{(success ? "PASS" : "FAIL")}** |
 
                 """;
             File.WriteAllText(mdPath, mdContent);

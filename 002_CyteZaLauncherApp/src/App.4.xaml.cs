@@ -235,8 +235,9 @@ public partial class App : Application
         File.Copy(path, Path.Combine(dir2, screenshotName), true);
 
         // The forward-slash target path is converted to the platform separator, and the whole file
-        // is loaded to hash it.
-        byte[] fileContent = File.ReadAllBytes(Path.Combine(cDir, target.Replace('/', Path.DirectorySeparatorChar)));
+        // is loaded to hash it. A file the update never wrote reads as empty and fails the check.
+        string targetPath = Path.Combine(cDir, target.Replace('/', Path.DirectorySeparatorChar));
+        byte[] fileContent = File.Exists(targetPath) ? File.ReadAllBytes(targetPath) : Array.Empty<byte>();
         using var sha = System.Security.Cryptography.SHA256.Create();
         string actualHash = Convert.ToHexString(sha.ComputeHash(fileContent)).ToLowerInvariant();
         string expectedHash = sha256.ToLowerInvariant();

@@ -48,6 +48,10 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
         // Each check adds to exactly one of these counters, and only after its last assertion or
         // in its catch.
         int passed = 0, failed = 0;
+        // Indexed by check number. A check in 4 to 7 that did not pass after an earlier one also
+        // failed never ran, because they share one try block.
+        var checkPassed = new bool[8];
+        string Mark(int n) => checkPassed[n] ? "[PASS]" : (n <= 3 || checkPassed[n - 1]) ? "[FAIL]" : "[NÃO EXECUTADO]";
 
         // TESTE 1: Abertura imediata da UI Dark Fantasy
         Console.WriteLine("\n[TESTE 1/7] Abertura imediata da interface gráfica com resposta visual fluida...");
@@ -77,6 +81,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 01_v060_ui_startup_fluent.png");
             Console.WriteLine(" -> [PASS] TESTE 1 APROVADO: Interface Dark Fantasy aberta imediatamente com fluidez visual.");
             passed++;
+            checkPassed[1] = true;
         }
         catch (Exception ex)
         {
@@ -168,6 +173,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 02_v060_settings_persistence.png");
             Console.WriteLine(" -> [PASS] TESTE 2 APROVADO: Persistência de configurações e arquivos de vídeo/som do cliente confirmada.");
             passed++;
+            checkPassed[2] = true;
         }
         catch (Exception ex)
         {
@@ -315,6 +321,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 03_v060_update_verification_differential.png");
             Console.WriteLine(" -> [PASS] TESTE 3 APROVADO: Detecção diferencial inteligente e assinatura ECDSA confirmadas.");
             passed++;
+            checkPassed[3] = true;
 
             // FASE 2: Download e staging
             Console.WriteLine("\n[TESTE 4/7] Download via HTTP Range e aplicação transacional via staging...");
@@ -354,6 +361,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 04_v060_http_range_staging_commit.png");
             Console.WriteLine(" -> [PASS] TESTE 4 APROVADO: Download HTTP Range com staging e commit atômico concluído com 100% de integridade.");
             passed++;
+            checkPassed[4] = true;
 
             // FASE 3: Reparo de arquivo corrompido
             Console.WriteLine("\n[TESTE 5/7] Detecção de arquivo corrompido e recuperação pelo botão REPARAR...");
@@ -395,6 +403,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 05_v060_corrupt_file_repair.png");
             Console.WriteLine(" -> [PASS] TESTE 5 APROVADO: Detecção de arquivo corrompido e recuperação completa pelo botão REPARAR.");
             passed++;
+            checkPassed[5] = true;
 
             // FASE 4: Rollback
             Console.WriteLine("\n[TESTE 6/7] Recuperação por rollback mediante falha injetada...");
@@ -469,6 +478,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 06_v060_injected_failure_rollback.png");
             Console.WriteLine(" -> [PASS] TESTE 6 APROVADO: Recuperação completa por rollback comprovada.");
             passed++;
+            checkPassed[6] = true;
 
             // FASE 5: Isolamento e bloqueio do botão JOGAR
             Console.WriteLine("\n[TESTE 7/7] Bloqueio do botão JOGAR durante atualizações e para instalações sintéticas...");
@@ -524,6 +534,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             Console.WriteLine($" -> Screenshot gravado: 07_v060_play_button_authorization_lock.png");
             Console.WriteLine(" -> [PASS] TESTE 7 APROVADO: Bloqueio estrito e autorização seletiva funcionando perfeitamente.");
             passed++;
+            checkPassed[7] = true;
         }
         catch (Exception ex)
         {
@@ -551,13 +562,13 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
         sb.AppendLine($"Data/Hora: {DateTime.Now:yyyy-MM-dd HH:mm:ss} | Runtime: .NET 10 LTS Win-x64");
         sb.AppendLine("Executável: SolviRa-v0.6.0-INTEGRATED-LAB.exe");
         sb.AppendLine("================================================================================");
-        sb.AppendLine("[PASS] Teste 1: Abertura imediata da interface gráfica com resposta visual fluida");
-        sb.AppendLine("[PASS] Teste 2: Seleção e persistência de pasta e configurações de vídeo e som");
-        sb.AppendLine("[PASS] Teste 3: Verificação de atualização e detecção diferencial com manifesto assinado");
-        sb.AppendLine("[PASS] Teste 4: Download via HTTP Range e aplicação transacional via staging");
-        sb.AppendLine("[PASS] Teste 5: Detecção de arquivo corrompido e recuperação pelo botão REPARAR");
-        sb.AppendLine("[PASS] Teste 6: Recuperação por rollback mediante falha injetada");
-        sb.AppendLine("[PASS] Teste 7: Bloqueio do botão JOGAR durante atualizações e para instalações sintéticas");
+        sb.AppendLine($"{Mark(1)} Teste 1: Abertura imediata da interface gráfica com resposta visual fluida");
+        sb.AppendLine($"{Mark(2)} Teste 2: Seleção e persistência de pasta e configurações de vídeo e som");
+        sb.AppendLine($"{Mark(3)} Teste 3: Verificação de atualização e detecção diferencial com manifesto assinado");
+        sb.AppendLine($"{Mark(4)} Teste 4: Download via HTTP Range e aplicação transacional via staging");
+        sb.AppendLine($"{Mark(5)} Teste 5: Detecção de arquivo corrompido e recuperação pelo botão REPARAR");
+        sb.AppendLine($"{Mark(6)} Teste 6: Recuperação por rollback mediante falha injetada");
+        sb.AppendLine($"{Mark(7)} Teste 7: Bloqueio do botão JOGAR durante atualizações e para instalações sintéticas");
         sb.AppendLine("================================================================================");
         // The total can be below 7, because checks 3 to 7 count as one failure when any of them
         // throws.

@@ -53,6 +53,8 @@ namespace CyteZa.Launcher.App
             // try, or failCount in its catch.
             int passCount = 0;
             int failCount = 0;
+            // Indexed by scenario number, for the report file.
+            var scenarioPassed = new bool[6];
 
             // =====================================================================
             // CENÁRIO 1: Manifesto de laboratório não modifica cliente real
@@ -236,6 +238,7 @@ namespace CyteZa.Launcher.App
                 Console.WriteLine(" -> Screenshot gravado: 01_v060_final_safety_real_client_protected.png");
                 Console.WriteLine(" -> [PASS] CENÁRIO 1 APROVADO: Manifesto de laboratório rigorosamente impedido de modificar cliente real.");
                 passCount++;
+                scenarioPassed[1] = true;
             }
             catch (Exception ex)
             {
@@ -323,6 +326,7 @@ namespace CyteZa.Launcher.App
                 Console.WriteLine(" -> Screenshot gravado: 02_v060_final_safety_synthetic_client_locked.png");
                 Console.WriteLine(" -> [PASS] CENÁRIO 2 APROVADO: Cliente sintético categoricamente impedido de liberar JOGAR.");
                 passCount++;
+                scenarioPassed[2] = true;
             }
             catch (Exception ex)
             {
@@ -390,6 +394,7 @@ namespace CyteZa.Launcher.App
                 Console.WriteLine(" -> Screenshot gravado: 03_v060_final_safety_real_client_play_enabled.png");
                 Console.WriteLine(" -> [PASS] CENÁRIO 3 APROVADO: JOGAR permanece totalmente funcional e autônomo para o cliente real.");
                 passCount++;
+                scenarioPassed[3] = true;
             }
             catch (Exception ex)
             {
@@ -461,6 +466,7 @@ namespace CyteZa.Launcher.App
                 Console.WriteLine(" -> Screenshot gravado: 04_v060_final_safety_idle_safe_startup.png");
                 Console.WriteLine(" -> [PASS] CENÁRIO 4 APROVADO: Abertura segura sem downloads, sem varredura bloqueante e com aviso claro de Modo LAB.");
                 passCount++;
+                scenarioPassed[4] = true;
             }
             catch (Exception ex)
             {
@@ -607,6 +613,7 @@ namespace CyteZa.Launcher.App
                 Console.WriteLine(" -> Screenshot gravado: 05_v060_final_safety_settings_persisted.png");
                 Console.WriteLine(" -> [PASS] CENÁRIO 5 APROVADO: Configurações e conta de login salvas instantaneamente e comprovadas após fechar e reabrir.");
                 passCount++;
+                scenarioPassed[5] = true;
             }
             catch (Exception ex)
             {
@@ -630,11 +637,11 @@ namespace CyteZa.Launcher.App
             report.AppendLine($"Data/Hora: {DateTime.Now:yyyy-MM-dd HH:mm:ss} | Runtime: .NET 10 LTS Win-x64");
             report.AppendLine("Executável: SolviRa-v0.6.0-INTEGRATED-LAB.exe");
             report.AppendLine("================================================================================");
-            report.AppendLine("[PASS] Cenário 1: Manifesto de laboratório não modifica cliente real");
-            report.AppendLine("[PASS] Cenário 2: Cliente sintético não libera JOGAR");
-            report.AppendLine("[PASS] Cenário 3: JOGAR permanece funcional para instalação real autorizada");
-            report.AppendLine("[PASS] Cenário 4: Atualização ou reparação não ocorre sem autorização");
-            report.AppendLine("[PASS] Cenário 5: Configurações são salvas sem travamento da interface");
+            report.AppendLine($"{(scenarioPassed[1] ? "[PASS]" : "[FAIL]")} Cenário 1: Manifesto de laboratório não modifica cliente real");
+            report.AppendLine($"{(scenarioPassed[2] ? "[PASS]" : "[FAIL]")} Cenário 2: Cliente sintético não libera JOGAR");
+            report.AppendLine($"{(scenarioPassed[3] ? "[PASS]" : "[FAIL]")} Cenário 3: JOGAR permanece funcional para instalação real autorizada");
+            report.AppendLine($"{(scenarioPassed[4] ? "[PASS]" : "[FAIL]")} Cenário 4: Atualização ou reparação não ocorre sem autorização");
+            report.AppendLine($"{(scenarioPassed[5] ? "[PASS]" : "[FAIL]")} Cenário 5: Configurações são salvas sem travamento da interface");
             report.AppendLine("================================================================================");
             report.AppendLine($"TOTAL DE TESTES: {passCount + failCount} | APROVADOS: {passCount} | REPROVADOS: {failCount}");
             report.AppendLine($"STATUS FINAL: {(failCount == 0 ? "100% HOMOLOGADO E APROVADO COM SEGURANÇA MÁXIMA" : "FALHA")}");

@@ -213,7 +213,10 @@ namespace CyteZa.Launcher.App
                             loadedFromConfig = !string.IsNullOrWhiteSpace(manifestUrl);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        logger.Warn("AppStartup", "Falha ao ler " + endpointConfigPath + ": " + ex.Message);
+                    }
                 }
 
                 if (!string.IsNullOrWhiteSpace(clientDir))

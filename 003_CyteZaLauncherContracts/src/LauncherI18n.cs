@@ -118,7 +118,7 @@ public static class LauncherI18n
     /// does not range-check the numbers: "99/99 99:99" matches and is only rejected when the
     /// DateTimeOffset is built.
     /// </summary>
-    private static readonly Regex DateTimeBrtRegex = new Regex(@"\b(?<day>\d{2})/(?<month>\d{2})\s+(?<hour>\d{2}):(?<min>\d{2})\s*(?:BRT|UTC-3|\(UTC-3\))?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex DateTimeBrtRegex = new Regex(@"\b(?<day>\d{2})/(?<month>\d{2})\s+(?<hour>\d{2}):(?<min>\d{2})\s*(?:BRT\b|UTC-3\b|\(UTC-3\)|\b)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// Matches "HH:mm" only when BRT or UTC-3 follows directly after optional spaces. A
     /// parenthesised "(UTC-3)" is not accepted here. The lookbehind keeps it from starting right

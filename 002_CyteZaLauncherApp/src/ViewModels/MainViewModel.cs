@@ -790,11 +790,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         // RunContinuationsAsynchronously keeps the orchestrator's continuation from running inline
         // inside ResolveLargeUpdatePrompt, which runs on the UI thread from the button command. If
-        // the token is cancelled, the task ends as cancelled. The registration is disposed when
-        // the task finishes on any path.
+        // the token is cancelled, the task ends as cancelled and the modal is hidden. The
+        // registration is disposed when the task finishes on any path.
         var tcs = new TaskCompletionSource<bool>(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        var reg = cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
+        var reg = cancellationToken.Register(() =>
+        {
+            tcs.TrySetCanceled(cancellationToken);
+            RunOnUi(() => IsUpdateConfirmModalVisible = false);
+        });
 
         RunOnUi(() =>
         {
@@ -1209,8 +1213,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            // Other failures are only logged; the UI keeps the last snapshot that was applied.
+            // Other failures are logged and shown as an update error, which ends the operation.
             _logger.Error("MainViewModel", "Erro ao executar atualização: " + ex.Message, ex);
+            var errorSnapshot = _updateOrchestrator.GetSnapshotForState(LauncherUpdateState.Error);
+            errorSnapshot.StatusDetailText = ex.Message;
+            ApplySnapshot(errorSnapshot);
         }
         return false;
     }

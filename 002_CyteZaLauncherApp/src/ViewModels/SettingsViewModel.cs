@@ -477,8 +477,7 @@ namespace CyteZa.Launcher.App.ViewModels
                     doRemember = false;
                 }
 
-                // Written back so the checkbox shows what is stored. The config applier below also
-                // reads this property.
+                // Written back so the checkbox shows what is stored.
                 RememberAccount = doRemember;
 
                 string normalizedLang = LauncherI18n.NormalizeLanguageCode(SelectedLanguage?.Code ?? "Eng");
@@ -537,7 +536,7 @@ namespace CyteZa.Launcher.App.ViewModels
                             mOn,
                             mVol,
                             cleanAccount,
-                            RememberAccount,
+                            doRemember,
                             CancellationToken.None,
                             normalizedLang).ConfigureAwait(false);
                         applyResult = w;
