@@ -201,9 +201,6 @@ public sealed class SyntheticManifestGenerator : ISyntheticManifestGenerator
 
         // 1. Gerar/recuperar chaves
         var (privKey, pubKey) = EnsureLabKeys(labKeysDir);
-        // Both keys are owned here and released when the method returns or throws.
-        using var ownedPrivKey = privKey;
-        using var ownedPubKey = pubKey;
         string privKeyPath = Path.Combine(labKeysDir, PrivateKeyFileName);
         string pubKeyPath = Path.Combine(labKeysDir, PublicKeyFileName);
 
