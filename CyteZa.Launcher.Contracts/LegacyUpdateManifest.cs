@@ -1,3 +1,0 @@
-namespace CyteZa.Launcher.Contracts
-{
-}
