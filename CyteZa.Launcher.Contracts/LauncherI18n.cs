@@ -241,8 +241,7 @@ public static class LauncherI18n
                 // given day and month are always placed in that year, even when read near a year
                 // boundary.
                 var now = DateTimeOffset.UtcNow.ToOffset(BrtOffset);
-                var year = now.Year;
-                var originalDto = new DateTimeOffset(year, mo, d, hr, min, 0, BrtOffset);
+                var originalDto = new DateTimeOffset(now.Year, mo, d, hr, min, 0, BrtOffset);
                 var localDt = TimeZoneInfo.ConvertTime(originalDto, targetTimeZone);
                 var offsetLabel = FormatUtcOffsetLabel(localDt.Offset);
                 return $"{localDt:dd/MM HH:mm} ({offsetLabel})";
@@ -258,8 +257,8 @@ public static class LauncherI18n
         // Reached when no date matched or the date conversion threw. It needs an explicit BRT or
         // UTC-3 suffix.
         if (timeMatch.Success
-            && int.TryParse(timeMatch.Groups["hour"].Value, out var hr2)
-            && int.TryParse(timeMatch.Groups["min"].Value, out var min2))
+            && int.TryParse(timeMatch.Groups["hour"].Value, out var timeHour)
+            && int.TryParse(timeMatch.Groups["min"].Value, out var timeMinute))
         {
             try
             {
@@ -267,7 +266,7 @@ public static class LauncherI18n
                 // A bare time is anchored to today's date in UTC-3, so daylight-saving rules for
                 // the target zone are those of today. Example: "20:00 BRT" is 23:00 UTC, and with
                 // a UTC+1 target it gives "00:00 (UTC+1)". The day change is not shown.
-                var originalDto = new DateTimeOffset(now.Year, now.Month, now.Day, hr2, min2, 0, BrtOffset);
+                var originalDto = new DateTimeOffset(now.Year, now.Month, now.Day, timeHour, timeMinute, 0, BrtOffset);
                 var localDt = TimeZoneInfo.ConvertTime(originalDto, targetTimeZone);
                 var offsetLabel = FormatUtcOffsetLabel(localDt.Offset);
                 return $"{localDt:HH:mm} ({offsetLabel})";
@@ -347,8 +346,7 @@ public static class LauncherI18n
                     var now = DateTimeOffset.UtcNow.ToOffset(BrtOffset);
                     // The year is not in the text, so it comes from today in UTC-3, as in
                     // ConvertEventTimeDisplayToLocal.
-                    var year = now.Year;
-                    var originalDto = new DateTimeOffset(year, mo, d, hr, min, 0, BrtOffset);
+                    var originalDto = new DateTimeOffset(now.Year, mo, d, hr, min, 0, BrtOffset);
                     var localDt = TimeZoneInfo.ConvertTime(originalDto, targetTimeZone);
                     var offsetLabel = FormatUtcOffsetLabel(localDt.Offset);
                     return $"{localDt:dd/MM HH:mm} ({offsetLabel})";

@@ -12,13 +12,13 @@ public sealed class LauncherLocalizedStrings
     /// language means replacing the whole instance.
     /// </summary>
     public string LanguageCode { get; init; } = "Eng";
+    public string LanguageDisplay { get; init; } = "English";
+
+    // Header & General
     /// <summary>
     /// Every property from here on has no initializer. Any text not assigned when the object is
     /// built stays null rather than empty.
     /// </summary>
-    public string LanguageDisplay { get; init; } = "English";
-
-    // Header & General
     public string MainWindowTitle { get; init; }
     public string HeaderSecurityStatus { get; init; }
     public string CopyButton { get; init; }

@@ -52,7 +52,7 @@ public sealed class ClientInstallationInspectionResult
     public bool IsValidStructure { get; set; }
 
     /// <summary>
-    /// Indica se o cliente foi instalado pelo Modo Laboratório Seguro (contém lab_marker.json).
+    /// Indica se o cliente foi instalado pelo Modo Laboratório Seguro (contém LAB_CLIENT_MARKER.json).
     /// </summary>
     public bool IsLabSynthetic { get; set; }
 
@@ -138,7 +138,7 @@ public sealed class ClientInventoryItem
     public FileAttributes Attributes { get; set; }
 
     /// <summary>
-    /// Classe de proteção do arquivo determinada pelo contrato formal da Phase J.
+    /// Classe de proteção do arquivo.
     /// </summary>
     public FileProtectionClass ProtectionClass { get; set; }
 
@@ -275,7 +275,7 @@ public sealed class ClientManifestDiffItem
     public PlannedUpdateAction ProposedAction { get; set; }
 
     /// <summary>
-    /// Justificativa funcional técnica e compreensiva no formato pt-BR do QA Captain entregue no dry-run.
+    /// Justificativa funcional técnica e compreensiva em pt-BR entregue no dry-run.
     /// </summary>
     public string DecisionReason { get; set; } = string.Empty;
 }
@@ -575,7 +575,7 @@ public sealed class GameLaunchRequest
     public string TargetExecutableName { get; set; } = "StartGame.exe";
 
     /// <summary>
-    /// Flag que indica se o clique foi realizado manualmente pelo OWNER na Fase M Manual Playtest.
+    /// Flag que indica se o clique foi realizado manualmente pelo OWNER em um playtest manual.
     /// </summary>
     public bool IsOwnerManualPlaytestClick { get; set; }
 }
@@ -657,7 +657,7 @@ public sealed class GameLaunchResult
     public bool GameLaunchAuthorized { get; set; }
 
     /// <summary>
-    /// Cria um resultado seguro de solicitação bloqueada por regras de Laboratório LAB (v0.4.0-2C-LOCAL-LAB).
+    /// Cria um resultado seguro de solicitação bloqueada por regras de Laboratório LAB.
     /// </summary>
     public static GameLaunchResult CreateLabBlockedResult(bool verificationCompleted, bool filesIntegrityVerified, bool installationReady)
     {

@@ -82,13 +82,13 @@ public class CriticalRollbackException : Exception
 /// </summary>
 public sealed class DownloadResumeToken
 {
+    public string RelativePath { get; set; }
+    public string StagingTempFilePath { get; set; }
+    public long BytesDownloadedSoFar { get; set; }
     /// <summary>
     /// The remaining transfer is TotalExpectedBytes minus BytesDownloadedSoFar. For example, 100 MB
     /// total with 30 MB done leaves 70 MB.
     /// </summary>
-    public string RelativePath { get; set; }
-    public string StagingTempFilePath { get; set; }
-    public long BytesDownloadedSoFar { get; set; }
     public long TotalExpectedBytes { get; set; }
     public string? ExpectedSha256Hex { get; set; }
     public string? ETag { get; set; }
@@ -112,13 +112,13 @@ public sealed class DownloadRequest
 /// </summary>
 public sealed class DownloadProgressReport
 {
-    /// <summary>
-    /// Percentage is stored as given and is not derived from the byte counts.
-    /// </summary>
     public string CurrentFileName { get; set; }
     public long BytesDownloaded { get; set; }
     public long TotalBytesToDownload { get; set; }
     public double SpeedBytesPerSecond { get; set; }
+    /// <summary>
+    /// Percentage is stored as given and is not derived from the byte counts.
+    /// </summary>
     public double Percentage { get; set; }
     public bool IsResumed { get; set; }
 }
