@@ -21,7 +21,7 @@ namespace CyteZa.Launcher.Core.Services
 
         public ClientGameConfigApplier(ILabLogger? logger = null)
         {
-            _logger = logger ?? new LabLogger((ILauncherPathResolver?)null);
+            _logger = logger ?? new LabLogger();
         }
 
         /// <summary>
@@ -258,10 +258,10 @@ namespace CyteZa.Launcher.Core.Services
                             // and never refreshed.
                             File.Copy(file, backupFile, false);
                         }
-                        // Atualizar sempre o último estado bom gravado bem-sucedido (Atomic Last-Known-Good)
-                        string atomicLkgFile = Path.Combine(backupDir, fileName + ".last_known_good");
-                        File.Copy(file, atomicLkgFile, true);
-                        backups[file] = atomicLkgFile;
+                        // Atualizar sempre o último estado bom gravado bem-sucedido (Last-Known-Good)
+                        string lastKnownGoodFile = Path.Combine(backupDir, fileName + ".last_known_good");
+                        File.Copy(file, lastKnownGoodFile, true);
+                        backups[file] = lastKnownGoodFile;
                     }
                 }
             }
@@ -395,7 +395,7 @@ namespace CyteZa.Launcher.Core.Services
             sb.AppendLine();
             sb.AppendLine("{");
             // The third channel's mute follows the sound flag, while its volume is always 0.0.
-            sb.AppendLine($"\t\"ChannelMutes\" : [ {(soundEnabled ? "false" : "true").ToLowerInvariant()}, {(musicEnabled ? "false" : "true").ToLowerInvariant()}, {(soundEnabled ? "false" : "true").ToLowerInvariant()} ],");
+            sb.AppendLine($"\t\"ChannelMutes\" : [ {(soundEnabled ? "false" : "true")}, {(musicEnabled ? "false" : "true")}, {(soundEnabled ? "false" : "true")} ],");
             // Invariant culture keeps a dot as the decimal separator under comma locales.
             sb.AppendLine($"\t\"ChannelVolumes\" : [ {sfxVol.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}, {musicVol.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}, 0.0 ],");
             sb.AppendLine($"\t\"MasterMute\" : {(masterMute ? "true" : "false")},");
@@ -516,7 +516,7 @@ namespace CyteZa.Launcher.Core.Services
                     key.SetValue("VolumeLevel", Math.Clamp(soundVolume / 10, 0, 9), RegistryValueKind.DWord);
                     key.SetValue("ColorDepth", 1, RegistryValueKind.DWord);
 
-                    // Substituir ou remover a conta no registro conforme 'LembrarConta'
+                    // Substituir ou remover a conta no registro conforme rememberAccount
                     if (rememberAccount && !string.IsNullOrWhiteSpace(savedAccount))
                     {
                         key.SetValue("ID", savedAccount.Trim(), RegistryValueKind.String);

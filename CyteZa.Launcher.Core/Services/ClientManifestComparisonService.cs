@@ -247,7 +247,7 @@ public sealed class ClientManifestComparisonService : IClientManifestComparisonS
                 var localPath = item.RelativePath.Replace('\\', '/').TrimStart('/');
                 if (!manifestPaths.Contains(localPath))
                 {
-                    // Preservar marcador de agente
+                    // Preservar marcador de cliente sintético de laboratório
                     if (string.Equals(localPath, "LAB_CLIENT_MARKER.json", StringComparison.OrdinalIgnoreCase))
                     {
                         // The marker matches only at the client root, not in subfolders, and it is

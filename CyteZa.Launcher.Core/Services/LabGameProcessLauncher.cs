@@ -170,12 +170,12 @@ public sealed class LabGameProcessLauncher : IGameProcessLauncher
             ? request.ClientDirectory
             : _pathResolver.ClientWorkingDirectory;
 
-        if (!IsPlaytestLaunchAuthorized(targetDir, out var escapeReason))
+        if (!IsPlaytestLaunchAuthorized(targetDir, out var blockReason))
         {
-            _logger.Warn("GameProcessLauncher", $"Tentativa de inicialização não autorizada: '{targetDir}'. Motivo: {escapeReason}. Execução bloqueada.");
+            _logger.Warn("GameProcessLauncher", $"Tentativa de inicialização não autorizada: '{targetDir}'. Motivo: {blockReason}. Execução bloqueada.");
             var blockedResult = GameLaunchResult.CreateLabBlockedResult(verificationCompleted, filesIntegrityVerified, installationReady);
             blockedResult.Title = "Execução Bloqueada";
-            blockedResult.UserMessage = "A inicialização na pasta indicada foi bloqueada.\n\nMotivo: " + escapeReason + "\n\nAbra as Configurações para selecionar a pasta correta da sua instalação.";
+            blockedResult.UserMessage = "A inicialização na pasta indicada foi bloqueada.\n\nMotivo: " + blockReason + "\n\nAbra as Configurações para selecionar a pasta correta da sua instalação.";
             blockedResult.SecurityDirectiveNote = "Ambiente isolado v0.4.0-2C-LOCAL-LAB. Validação estrita de integridade e segurança do cliente Season 21 em conformidade com GEMINI.md.";
             return Task.FromResult(blockedResult);
         }

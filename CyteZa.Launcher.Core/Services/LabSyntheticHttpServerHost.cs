@@ -10,7 +10,7 @@ using CyteZa.Launcher.Core.Interfaces;
 namespace CyteZa.Launcher.Core.Services;
 
 /// <summary>
-/// Host central do servidor sintético local para sandboxes v0.6.0-INTEGRATED-LAB.
+/// Host central do servidor sintético local para sandboxes de laboratório.
 /// Mantém estado do perfil gerado, provê fixtures assinadas (ECDSA P-256),
 /// injeção determinística de falhas e sincronização opcional em disco em lab/http-server.
 /// </summary>
@@ -191,7 +191,7 @@ public sealed class LabSyntheticHttpServerHost : ILabSyntheticHttpServerHost, ID
             CurrentProfile = profile;
         }
 
-        // 1. Preparar arquivos do perfil
+        // Preparar arquivos do perfil
         var items = new System.Collections.Generic.List<ManifestFileItemV2>();
         // Keys ignore case, so "Main.exe" and "main.exe" would be one entry.
         var payloadMap = new System.Collections.Generic.Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
@@ -258,7 +258,7 @@ public sealed class LabSyntheticHttpServerHost : ILabSyntheticHttpServerHost, ID
             Files = items
         };
 
-        // 4. Assinar envelope ECDSA P-256 seguro
+        // Assinar envelope ECDSA P-256 seguro
         var securityService = new EcdsaP256ManifestSecurityService(new ProtectedFilesPolicy(), new RealStreamingSha256Verifier(4));
         securityService.RegisterAuthorizedPublicKey(KeyId, SigningKey!);
 

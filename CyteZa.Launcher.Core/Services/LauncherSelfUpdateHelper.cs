@@ -97,9 +97,9 @@ public static class LauncherSelfUpdateHelper
         string? extraLaunchArgs = null,
         bool startProcess = true)
     {
-        var state = Path.Combine(clientRootDir, ".selfupdate");
-        if (!Directory.Exists(state))
-            Directory.CreateDirectory(state);
+        var selfUpdateDirectory = Path.Combine(clientRootDir, ".selfupdate");
+        if (!Directory.Exists(selfUpdateDirectory))
+            Directory.CreateDirectory(selfUpdateDirectory);
 
         var stagedPath = TransactionalStagingManager.GetPendingSelfUpdateFilePath(clientRootDir);
         var backupPath = TransactionalStagingManager.GetPendingSelfUpdateBackupPath(clientRootDir);
@@ -107,7 +107,7 @@ public static class LauncherSelfUpdateHelper
         if (!File.Exists(stagedPath))
             throw new FileNotFoundException("Pending self-update binary not found.", stagedPath);
 
-        var batchPath = Path.Combine(state, "swap_launcher.cmd");
+        var batchPath = Path.Combine(selfUpdateDirectory, "swap_launcher.cmd");
         var script = BuildSwapBatchScript(targetExePath, stagedPath, backupPath, currentProcessId, extraLaunchArgs);
         // Written without a BOM because cmd would read BOM bytes as part of "@echo off".
         File.WriteAllText(batchPath, script, new UTF8Encoding(false));

@@ -254,7 +254,7 @@ public sealed class LocalTestHttpServer : IDisposable
                 await Task.Delay(SimulateDelayBeforeResponseMs).ConfigureAwait(false);
             }
 
-            string reqUrl = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath);
+            string requestPath = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath);
 
             // 1. Redirection Chain Handling
             if (!string.IsNullOrWhiteSpace(SimulateRedirectUrl) || RedirectCountRemaining > 0)
@@ -287,14 +287,14 @@ public sealed class LocalTestHttpServer : IDisposable
             }
 
             // 2. Resolve file content
-            if (!_hostedFiles.TryGetValue(reqUrl, out var content))
+            if (!_hostedFiles.TryGetValue(requestPath, out var content))
             {
                 // Fallback dynamic physical directory resolution
                 if (!string.IsNullOrWhiteSpace(PhysicalRootDirectory) && Directory.Exists(PhysicalRootDirectory))
                 {
                     // The disk is consulted only after the in-memory lookup misses, and the file
                     // is re-read on every request.
-                    var relPath = reqUrl.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
+                    var relPath = requestPath.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
                     var physicalPath = Path.GetFullPath(Path.Combine(PhysicalRootDirectory, relPath));
                     var rootFull = Path.GetFullPath(PhysicalRootDirectory);
 

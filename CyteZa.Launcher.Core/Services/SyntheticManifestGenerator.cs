@@ -10,7 +10,7 @@ using CyteZa.Launcher.Core.Interfaces;
 namespace CyteZa.Launcher.Core.Services;
 
 /// <summary>
-/// Gerador criptográfico de manifestos sintéticos autossuficientes para o Labe de Staging v0.3.0-2B.
+/// Gerador criptográfico de manifestos sintéticos autossuficientes para o laboratório de staging.
 /// Gera chaves EC P-256, assina manifestos e empacota as variações (small, standard, stress, tamper, downgrade).
 /// </summary>
 public sealed class SyntheticManifestGenerator : ISyntheticManifestGenerator
@@ -267,7 +267,7 @@ public sealed class SyntheticManifestGenerator : ISyntheticManifestGenerator
         // downgrade fixture (90). Changing it or those sequence numbers changes which fixtures
         // pass.
         var currentState = new LocalReleaseState { ReleaseId = "rel_baseline_100", SequenceId = 100, ClientVersion = "21.1.2.0" };
-        // Autoteste imediato do labe
+        // Autoteste imediato do laboratório
         bool smallValid = labSecurityService.ValidateAndAuthenticateManifestAsync(smallSigned, currentState).GetAwaiter().GetResult().IsValid;
         bool stdValid = labSecurityService.ValidateAndAuthenticateManifestAsync(stdSigned, currentState).GetAwaiter().GetResult().IsValid;
         bool stressValid = labSecurityService.ValidateAndAuthenticateManifestAsync(stressSigned, currentState).GetAwaiter().GetResult().IsValid;
