@@ -86,11 +86,11 @@ namespace CyteZa.Launcher.App
                 string originalMainExeSha = ComputeSha(originalMainExeBytes);
                 File.WriteAllBytes(Path.Combine(realClientDirPath, "Main.exe"), originalMainExeBytes);
 
-                var originalPlayerSavBytes = new byte[18000]; // 18 KB
-                new Random(7772).NextBytes(originalPlayerSavBytes);
-                string originalPlayerSavSha = ComputeSha(originalPlayerSavBytes);
-                var playerSavPath = Path.Combine(realClientDirPath, "Data", "Custom", "Lang", "English.xml");
-                File.WriteAllBytes(playerSavPath, originalPlayerSavBytes);
+                var originalEnglishXmlBytes = new byte[18000]; // 18 KB
+                new Random(7772).NextBytes(originalEnglishXmlBytes);
+                string originalEnglishXmlSha = ComputeSha(originalEnglishXmlBytes);
+                var englishXmlPath = Path.Combine(realClientDirPath, "Data", "Custom", "Lang", "English.xml");
+                File.WriteAllBytes(englishXmlPath, originalEnglishXmlBytes);
 
                 // Iniciar servidor local de teste e registrar arquivo patch
                 var remotePatchPath = "patches/Data/Custom/Lang/English.xml";
@@ -112,10 +112,10 @@ namespace CyteZa.Launcher.App
                 // Disposed when the try block ends, which is after every call that signs or
                 // verifies with this key.
                 using var cryptoKey = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-                var lawKid = "cyteza-lab-ecdsa-p256-2026";
+                var labKeyId = "cyteza-lab-ecdsa-p256-2026";
                 // The same key that signs the envelope is registered as authorized under the same
                 // key id. A rejection therefore cannot come from an unknown key.
-                manifestSecurity.RegisterAuthorizedPublicKey(lawKid, cryptoKey);
+                manifestSecurity.RegisterAuthorizedPublicKey(labKeyId, cryptoKey);
 
                 var manifest = new CyteZa.Launcher.Contracts.UpdateManifestV2
                 {
@@ -144,7 +144,7 @@ namespace CyteZa.Launcher.App
                 // The signature covers the manifest as built above, including the Size and Sha256
                 // taken from remotePatchBytes. If the patch bytes or any field change, this must
                 // run again after the change.
-                var signedEnvelope = manifestSecurity.SignManifestEnvelope(manifest, lawKid, cryptoKey);
+                var signedEnvelope = manifestSecurity.SignManifestEnvelope(manifest, labKeyId, cryptoKey);
                 labServer.RegisterFile("manifest.json", signedEnvelope);
                 // Started only after both the patch and the signed manifest are registered, so the
                 // first request can already find both files.
@@ -214,12 +214,12 @@ namespace CyteZa.Launcher.App
 
                 // Verificar integridade total dos arquivos originais
                 string mainExeShaAfter = ComputeSha(File.ReadAllBytes(Path.Combine(realClientDirPath, "Main.exe")));
-                string playerSavShaAfter = ComputeSha(File.ReadAllBytes(playerSavPath));
+                string englishXmlShaAfter = ComputeSha(File.ReadAllBytes(englishXmlPath));
 
                 // Hashes are re-read from disk after both the update and the repair attempt, so a
                 // write by either call shows up here.
                 if (originalMainExeSha != mainExeShaAfter) throw new InvalidOperationException("FALHA: Main.exe do cliente real foi adulterado!");
-                if (originalPlayerSavSha != playerSavShaAfter) throw new InvalidOperationException("FALHA: English.xml do cliente real foi adulterado!");
+                if (originalEnglishXmlSha != englishXmlShaAfter) throw new InvalidOperationException("FALHA: English.xml do cliente real foi adulterado!");
 
                 // Capturar Screenshot da tela principal (Idle) do launcher rodando
                 realClientWin.Dispatcher.Invoke(() =>
@@ -233,7 +233,7 @@ namespace CyteZa.Launcher.App
 
                 Console.WriteLine(" -> Atualização rejeitada com SecurityError ('Proteção de Cliente Real Ativa').");
                 Console.WriteLine(" -> Reparação rejeitada com mensagem de segurança.");
-                Console.WriteLine($" -> Prova de Integridade: Main.exe SHA ({originalMainExeSha}) e English.xml SHA ({originalPlayerSavSha}) 100% INALTERADOS.");
+                Console.WriteLine($" -> Prova de Integridade: Main.exe SHA ({originalMainExeSha}) e English.xml SHA ({originalEnglishXmlSha}) 100% INALTERADOS.");
                 Console.WriteLine(" -> Bytes modificados no cliente real: 0 bytes.");
                 Console.WriteLine(" -> Screenshot gravado: 01_v060_final_safety_real_client_protected.png");
                 Console.WriteLine(" -> [PASS] CENÁRIO 1 APROVADO: Manifesto de laboratório rigorosamente impedido de modificar cliente real.");

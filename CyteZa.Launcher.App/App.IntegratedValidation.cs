@@ -21,7 +21,6 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
     /// </summary>
     private static int RunTargetedIntegratedValidation(CyteZa.Launcher.Contracts.ILauncherPathResolver pathResolver, CyteZa.Launcher.Core.Services.LabLogger logger)
     {
-    string reportsDir = null!, evidenceDir = null!, testClientDir = null!;
         // Produces a 64-character lowercase hex string. The comparisons below also ignore case, so
         // only the digits matter.
         static string ComputeSha(byte[] bytes)
@@ -39,9 +38,9 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
         Console.WriteLine(" Ordem do OWNER: Validar integração completa v0.4.5 + v0.5.0");
         Console.WriteLine("================================================================================");
 
-        reportsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
-        evidenceDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
-        testClientDir = Path.Combine(pathResolver.BaseDirectory, "lab", "v060-test-client");
+        string reportsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
+        string evidenceDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
+        string testClientDir = Path.Combine(pathResolver.BaseDirectory, "lab", "v060-test-client");
         if (!Directory.Exists(reportsDir)) Directory.CreateDirectory(reportsDir);
         if (!Directory.Exists(evidenceDir)) Directory.CreateDirectory(evidenceDir);
 
@@ -199,8 +198,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             // This 15000-byte buffer becomes the local English.xml. The manifest entry is 25600
             // bytes, so both size and hash differ. The fixed seeds make every buffer the same on
             // each run.
-            byte[] brokenBmd = new byte[15000]; new Random(4004).NextBytes(brokenBmd); // Broken local file
-            string brokenHash = ComputeSha(brokenBmd);
+            byte[] brokenEng = new byte[15000]; new Random(4004).NextBytes(brokenEng); // Broken local file
 
             byte[] patchEng = new byte[25600]; new Random(5005).NextBytes(patchEng); // 25 KB
             string patchEngHash = ComputeSha(patchEng);
@@ -219,7 +217,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             // Na máquina real, Main.exe e player.bmd idênticos.
             // Só Data/Custom/Lang/English.xml está divergente e será baixado via Range!
             var localEng = Path.Combine(testClientDir, "Data", "Custom", "Lang", "English.xml");
-            File.WriteAllBytes(localEng, brokenBmd);
+            File.WriteAllBytes(localEng, brokenEng);
 
             // Every file, including the signed manifest, is registered before Start. URLs are read
             // only after Start, not built from a fixed port.
@@ -286,7 +284,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             var mainVm = new ViewModels.MainViewModel(pathResolverLab, logger, orchestrator);
             var mainWin = new Views.MainWindow(mainVm);
 
-            // FASE 1: inventário + comparação diferencial
+            // Inventário + comparação diferencial
             var inventoryService = new ClientFileInventoryService();
             var comparisonSvc = new ClientManifestComparisonService();
             // Uses the same thread-pool pattern as above to avoid blocking the UI thread on an
@@ -323,7 +321,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             passed++;
             checkPassed[3] = true;
 
-            // FASE 2: Download e staging
+            // Download e staging
             Console.WriteLine("\n[TESTE 4/7] Download via HTTP Range e aplicação transacional via staging...");
             // The update runs on the thread pool while PushFrame keeps the UI thread's message
             // loop running. Any Dispatcher calls the update makes can then finish. Without this,
@@ -363,7 +361,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             passed++;
             checkPassed[4] = true;
 
-            // FASE 3: Reparo de arquivo corrompido
+            // Reparo de arquivo corrompido
             Console.WriteLine("\n[TESTE 5/7] Detecção de arquivo corrompido e recuperação pelo botão REPARAR...");
             // Overwrites the file that was just updated. Main.exe and player.bmd are left alone,
             // so the rescan must again find exactly one mismatch.
@@ -405,7 +403,7 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             passed++;
             checkPassed[5] = true;
 
-            // FASE 4: Rollback
+            // Rollback
             Console.WriteLine("\n[TESTE 6/7] Recuperação por rollback mediante falha injetada...");
             // These two paths are not in the published manifest. The rollback is driven directly
             // through the staging manager, without the server.
@@ -428,12 +426,12 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             var origSha2 = ComputeSha(origBytes2);
 
             // Patch/Manifesto de Rollback
-            var patchMarm1 = new byte[20480]; new Random(3333).NextBytes(patchMarm1);
-            var patchMarm2 = new byte[30720]; new Random(4444).NextBytes(patchMarm2);
-            var hashMarm1 = ComputeSha(patchMarm1);
-            var hashMarm2 = ComputeSha(patchMarm2);
+            var rollbackPatch1 = new byte[20480]; new Random(3333).NextBytes(rollbackPatch1);
+            var rollbackPatch2 = new byte[30720]; new Random(4444).NextBytes(rollbackPatch2);
+            var rollbackPatchHash1 = ComputeSha(rollbackPatch1);
+            var rollbackPatchHash2 = ComputeSha(rollbackPatch2);
 
-            var rollbackManifest = new UpdateManifestV2 { SchemaVersion = "2.0", ReleaseId = "rel_v060_rollback_test", ReleaseSequence = 135, ClientVersion = "21.1.2.0-V060-ROLLBACK", PublishedAtUtc = DateTimeOffset.UtcNow.ToString("O"), MinLauncherVersion = "0.6.0.0", Files = new() { new ManifestFileItemV2 { Path = rollbackTest1Path, Size = patchMarm1.Length, Sha256 = hashMarm1, Policy = "official_strict" }, new ManifestFileItemV2 { Path = rollbackTest2Path, Size = patchMarm2.Length, Sha256 = hashMarm2, Policy = "official_strict" } } };
+            var rollbackManifest = new UpdateManifestV2 { SchemaVersion = "2.0", ReleaseId = "rel_v060_rollback_test", ReleaseSequence = 135, ClientVersion = "21.1.2.0-V060-ROLLBACK", PublishedAtUtc = DateTimeOffset.UtcNow.ToString("O"), MinLauncherVersion = "0.6.0.0", Files = new() { new ManifestFileItemV2 { Path = rollbackTest1Path, Size = rollbackPatch1.Length, Sha256 = rollbackPatchHash1, Policy = "official_strict" }, new ManifestFileItemV2 { Path = rollbackTest2Path, Size = rollbackPatch2.Length, Sha256 = rollbackPatchHash2, Policy = "official_strict" } } };
 
             var stagingRollbackManager = new TransactionalStagingManager(policyTest, verifier);
             // The staged files are written by index. This relies on the journal listing its
@@ -441,8 +439,8 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             var rollbackJournal = Task.Run(() => stagingRollbackManager.PrepareJournalAsync(testClientDir, rollbackManifest)).GetAwaiter().GetResult();
 
             // Preencher arquivos no staging
-            File.WriteAllBytes(rollbackJournal.Entries[0].StagingFilePath, patchMarm1);
-            File.WriteAllBytes(rollbackJournal.Entries[1].StagingFilePath, patchMarm2);
+            File.WriteAllBytes(rollbackJournal.Entries[0].StagingFilePath, rollbackPatch1);
+            File.WriteAllBytes(rollbackJournal.Entries[1].StagingFilePath, rollbackPatch2);
             // The state is set by hand because nothing was downloaded or verified for these
             // entries.
             rollbackJournal.Entries[0].State = UpdateJournalFileState.VerifiedOnStaging;
@@ -455,10 +453,10 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             var afterCommitSha1 = ComputeSha(File.ReadAllBytes(local1));
             // Confirms the commit really replaced the first file. Without this, a rollback that
             // did nothing would still pass the hash checks below.
-            if (!string.Equals(afterCommitSha1, hashMarm1, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(afterCommitSha1, rollbackPatchHash1, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Substituição preliminar do Arquivo 1 não foi aplicada no disco.");
 
-            // FASE 4: Executor Rollback Direto
+            // Executor Rollback Direto
             Task.Run(() => stagingRollbackManager.RollbackJournalAsync(testClientDir, rollbackJournal)).GetAwaiter().GetResult();
 
             // Asserir que Arquivo 1 e 2 estão IDÊNTICOS aos originais (rollback)
@@ -480,11 +478,11 @@ public partial class App : System.Windows.Application, System.Windows.Markup.ICo
             passed++;
             checkPassed[6] = true;
 
-            // FASE 5: Isolamento e bloqueio do botão JOGAR
+            // Isolamento e bloqueio do botão JOGAR
             Console.WriteLine("\n[TESTE 7/7] Bloqueio do botão JOGAR durante atualizações e para instalações sintéticas...");
             var testLauncher = new LabGameProcessLauncher(pathResolverLab, logger);
 
-            // Cenário 7A: Em operação (updating), JOGAR deve estar bloqueado
+            // Cenário 7A: Em manutenção, JOGAR deve estar bloqueado
             mainWin.Dispatcher.Invoke(() => mainVm.SimulateOfficialStatus(2, false, false, true));
             // The check fails if either the prerequisite check or the button state allows play.
             if (mainVm.CheckPlaytestPrerequisites(out var reason1) || mainVm.IsPlayButtonEnabled)

@@ -49,10 +49,10 @@ namespace CyteZa.Launcher.App
             // The fixed seeds make both buffers, and so both SHA-256 values, the same on every run
             // with the same runtime. Only PublishedAtUtc and GeneratedAtUtc change between
             // packages.
-            System.Random rnd1 = new System.Random(80001);
-            System.Random rnd2 = new System.Random(80002);
-            rnd1.NextBytes(outdatedBuffer);
-            rnd2.NextBytes(updatedBuffer);
+            System.Random outdatedRandom = new System.Random(80001);
+            System.Random updatedRandom = new System.Random(80002);
+            outdatedRandom.NextBytes(outdatedBuffer);
+            updatedRandom.NextBytes(updatedBuffer);
 
             // Marcas no início do patch para distinguir v2.1.3 e v2.1.4
             byte[] signatureOutdated = System.Text.Encoding.UTF8.GetBytes("CYTEZA_SEASON21_PATCH_V1_OUTDATED_20261021\r\n");
@@ -96,7 +96,7 @@ namespace CyteZa.Launcher.App
             {
                 SchemaVersion = "2.0",
                 ReleaseId = "rel_s21_autopatch_internet_lab",
-                ReleaseSequence = 130, // Sequência maior que a 120 (2C-FINAL)
+                ReleaseSequence = 130, // Sequência maior que a 120
                 ClientVersion = "21.1.3.0-2D-INTERNET",
                 MinLauncherVersion = "0.5.0.0",
                 PublishedAtUtc = DateTimeOffset.UtcNow.ToString("O"),
@@ -257,13 +257,13 @@ namespace CyteZa.Launcher.App
                 if (!Directory.Exists(workingPath))
                 {
                     workingPath = Path.Combine(pathResolver.BaseDirectory, "lab", "dryrun-client");
-                    var factory = new SyntheticClientFixtureFactory(539365408);
+                    var factory = new SyntheticClientFixtureFactory(SyntheticClientFixtureFactory.DefaultSeed);
                     factory.GenerateScenarioAsync(workingPath, SyntheticFixtureProfile.MuBlankHan1316, SyntheticScenario.Outdated).AsTask().GetAwaiter().GetResult();
                 }
                 // This uses the same seed as the fixture generation above, so the reference
                 // manifest is built from the same seeded values as the generated client.
-                var intFactory = new SyntheticClientFixtureFactory(539365408);
-                manifest = intFactory.CreateReferenceManifest(SyntheticFixtureProfile.MuBlankHan1316, "rel_dryrun_phase2b_r1");
+                var referenceFactory = new SyntheticClientFixtureFactory(SyntheticClientFixtureFactory.DefaultSeed);
+                manifest = referenceFactory.CreateReferenceManifest(SyntheticFixtureProfile.MuBlankHan1316, "rel_dryrun_phase2b_r1");
             }
 
             var analyzer = new ReadOnlyUpdateAnalyzer();
@@ -308,15 +308,15 @@ namespace CyteZa.Launcher.App
 
         private static void RunRealHttpTransferUiEvidence(MainWindow mainWin, MainViewModel vm, string outputDirectory, ILauncherPathResolver pathResolver, LabLogger logger)
         {
-            string ownerClientPath = Path.Combine(pathResolver.BaseDirectory, "simulated-ui-client");
+            string simulatedClientPath = Path.Combine(pathResolver.BaseDirectory, "simulated-ui-client");
             // Any leftover client from an earlier run is removed first, so the orchestrator always
             // starts from an empty client folder. A failed delete is ignored, and CreateDirectory
             // then reuses the folder.
-            if (Directory.Exists(ownerClientPath))
+            if (Directory.Exists(simulatedClientPath))
             {
-                try { Directory.Delete(ownerClientPath, true); } catch { }
+                try { Directory.Delete(simulatedClientPath, true); } catch { }
             }
-            Directory.CreateDirectory(ownerClientPath);
+            Directory.CreateDirectory(simulatedClientPath);
 
             LocalTestHttpServer? localHttpServer = null;
             try
@@ -386,12 +386,12 @@ namespace CyteZa.Launcher.App
 
                 logger.Info("VisualCapture", $"Servidor HTTP local de teste iniciado em: {manifestUrl}");
 
-                // 3. Monta os componentes reais de transferência (v0.3.0-2A components)
+                // 3. Monta os componentes reais de transferência
                 var stagingManager = new TransactionalStagingManager(protectedPolicy, hashVerifier);
                 var originsPolicy = new AuthorizedOriginsPolicy();
                 var httpDownloader = new HttpRangeFileDownloader(null, originsPolicy, hashVerifier);
                 var releaseStore = new PersistentReleaseStateStore(new TransactionReceiptStore());
-                var customPathResolver = new CustomLabPathResolver(ownerClientPath, pathResolver);
+                var customPathResolver = new CustomLabPathResolver(simulatedClientPath, pathResolver);
 
                 var endpointConfig = new UpdateServerEndpointConfiguration
                 {
@@ -480,9 +480,9 @@ namespace CyteZa.Launcher.App
             {
                 // Limpeza segura de recursos e diretórios temporários
                 localHttpServer?.Dispose();
-                if (Directory.Exists(ownerClientPath))
+                if (Directory.Exists(simulatedClientPath))
                 {
-                    try { Directory.Delete(ownerClientPath, true); } catch { }
+                    try { Directory.Delete(simulatedClientPath, true); } catch { }
                 }
             }
         }

@@ -19,13 +19,9 @@ public partial class App : System.Windows.Application
     /// </summary>
     private static int RunLightAutopatchValidation(string outputDirectory, CyteZa.Launcher.Contracts.ILauncherPathResolver pathResolver, CyteZa.Launcher.Core.Services.LabLogger logger)
     {
-        MainViewModel vm = null!;
-        MainWindow mainWin = null!;
-        string reportsDir = null!;
-        string evidenceDir = null!;
         logger.Info("LightAutoPatch", "Iniciando Teste Leve do Atualizador v0.5.0-2D conforme Ordem do OWNER.");
-        reportsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
-        evidenceDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
+        string reportsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
+        string evidenceDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
         if (!Directory.Exists(reportsDir)) Directory.CreateDirectory(reportsDir);
         if (!Directory.Exists(evidenceDir)) Directory.CreateDirectory(evidenceDir);
         if (!Directory.Exists(outputDirectory)) Directory.CreateDirectory(outputDirectory);
@@ -63,7 +59,6 @@ public partial class App : System.Windows.Application
         // hash. It is the only file written with content other than what the manifest describes,
         // so Test 1 must find exactly one outdated file.
         var bytesTextOld = new byte[51200]; new Random(9999).NextBytes(bytesTextOld);
-        string hashTextOld = ComputeSha(bytesTextOld);
 
         // Local files initial state:
         File.WriteAllBytes(Path.Combine(syntheticClientRoot, "Main.exe"), bytesMainExe);
@@ -87,10 +82,10 @@ public partial class App : System.Windows.Application
         var manifestSecurity = new CyteZa.Launcher.Core.Services.EcdsaP256ManifestSecurityService(protectedPolicy, verifier);
 
         // A fresh P-256 key on each run both signs the manifests and is registered as the
-        // authorized key under kid2d. Signatures therefore verify only within this run.
-        using var ecdsa2d = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-        string kid2d = "cyteza-lab-ecdsa-p256-2026";
-        manifestSecurity.RegisterAuthorizedPublicKey(kid2d, ecdsa2d);
+        // authorized key under keyId. Signatures therefore verify only within this run.
+        using var ecdsa = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        string keyId = "cyteza-lab-ecdsa-p256-2026";
+        manifestSecurity.RegisterAuthorizedPublicKey(keyId, ecdsa);
 
         // Main.exe, player.bmd and Option.ini carry the hashes of the bytes already on disk, so
         // only the text.bmd entry mismatches the local state.
@@ -110,7 +105,7 @@ public partial class App : System.Windows.Application
             }
         };
 
-        string signedEnvelopeJson = manifestSecurity.SignManifestEnvelope(manifestObj, kid2d, ecdsa2d);
+        string signedEnvelopeJson = manifestSecurity.SignManifestEnvelope(manifestObj, keyId, ecdsa);
         // The manifest is registered before Start so it is available from the first request. The
         // URLs are read after Start.
         server.RegisterFile("manifest.json", signedEnvelopeJson);
@@ -140,8 +135,8 @@ public partial class App : System.Windows.Application
         bool capturedActiveDownload = false;
         bool capturedApplying = false;
 
-        vm = new CyteZa.Launcher.App.ViewModels.MainViewModel(customResolver, logger, orchestrator);
-        mainWin = new CyteZa.Launcher.App.Views.MainWindow(vm);
+        var vm = new CyteZa.Launcher.App.ViewModels.MainViewModel(customResolver, logger, orchestrator);
+        var mainWin = new CyteZa.Launcher.App.Views.MainWindow(vm);
         // Shows a step's snapshot on the window's thread and renders the window into the
         // screenshot folder under the name the report lists.
         void CaptureStep(CyteZa.Launcher.Contracts.UpdateProgressSnapshot snap, string fileName) => mainWin.Dispatcher.Invoke(() =>
@@ -157,18 +152,18 @@ public partial class App : System.Windows.Application
         logger.Info("LightAutoPatch", "--- Executando Teste 1: Verificação ---");
         CaptureStep(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot { State = CyteZa.Launcher.Contracts.LauncherUpdateState.CheckingFiles, IsActiveOperation = true }, "01_verificando_arquivos.png");
 
-        var inventorySvc2d = new CyteZa.Launcher.Core.Services.ClientFileInventoryService();
-        var compareSvc2d = new CyteZa.Launcher.Core.Services.ClientManifestComparisonService();
-        var invRes2d = inventorySvc2d.BuildInventoryAsync(syntheticClientRoot).AsTask().GetAwaiter().GetResult();
-        var compareRes2d = compareSvc2d.CompareInventoryWithManifest(invRes2d, manifestObj, protectedPolicy);
+        var inventoryService = new CyteZa.Launcher.Core.Services.ClientFileInventoryService();
+        var comparisonService = new CyteZa.Launcher.Core.Services.ClientManifestComparisonService();
+        var inventory = inventoryService.BuildInventoryAsync(syntheticClientRoot).AsTask().GetAwaiter().GetResult();
+        var comparison = comparisonService.CompareInventoryWithManifest(inventory, manifestObj, protectedPolicy);
 
         // Both the summary count and the per-item statuses must agree on exactly one file.
-        if (compareRes2d.NeedsUpdateCount != 1 || compareRes2d.Items.Count(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Sha256Mismatch || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.SizeMismatch) != 1)
+        if (comparison.NeedsUpdateCount != 1 || comparison.Items.Count(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Sha256Mismatch || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.SizeMismatch) != 1)
         {
-            throw new System.InvalidOperationException($"Teste 1 Falhou: esperava 1 arquivo desatualizado, detectados: {compareRes2d.NeedsUpdateCount}");
+            throw new System.InvalidOperationException($"Teste 1 Falhou: esperava 1 arquivo desatualizado, detectados: {comparison.NeedsUpdateCount}");
         }
 
-        var outdatedItem = compareRes2d.Items.First(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Sha256Mismatch || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.SizeMismatch);
+        var outdatedItem = comparison.Items.First(i => i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.Sha256Mismatch || i.Status == CyteZa.Launcher.Contracts.ClientFileComparisonStatus.SizeMismatch);
         // Backslashes are normalized and case is ignored, so a Windows-style relative path from
         // the inventory still matches the manifest form.
         if (!string.Equals(outdatedItem.RelativePath.Replace('\\', '/'), "Data/Local/Eng/text.bmd", StringComparison.OrdinalIgnoreCase))
@@ -176,7 +171,7 @@ public partial class App : System.Windows.Application
             throw new System.InvalidOperationException("Teste 1 Falhou: arquivo desatualizado divergente: " + outdatedItem.RelativePath);
         }
 
-        CaptureStep(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot { State = CyteZa.Launcher.Contracts.LauncherUpdateState.UpdateAvailable, TotalFiles = compareRes2d.NeedsUpdateCount, TotalBytes = outdatedItem.ExpectedSize }, "02_atualizacao_disponivel.png");
+        CaptureStep(new CyteZa.Launcher.Contracts.UpdateProgressSnapshot { State = CyteZa.Launcher.Contracts.LauncherUpdateState.UpdateAvailable, TotalFiles = comparison.NeedsUpdateCount, TotalBytes = outdatedItem.ExpectedSize }, "02_atualizacao_disponivel.png");
         logger.Info("LightAutoPatch", "Teste 1 (Verificação) PASSOU: text.bmd detectado como desatualizado com precisão.");
 
         // --- TEST 2: Update ---
@@ -341,7 +336,7 @@ public partial class App : System.Windows.Application
                 new() { Path = "Data/Local/Eng/text.bmd", Size = bytesTextBmd.Length, Sha256 = "ffffffffffffffffffffffffffffffffffffffffffffffffffffffffffffffff", Policy = "official_strict" }
             }
         };
-        string signedEnvelopeJson2 = manifestSecurity.SignManifestEnvelope(manifestObj2, kid2d, ecdsa2d);
+        string signedEnvelopeJson2 = manifestSecurity.SignManifestEnvelope(manifestObj2, keyId, ecdsa);
         // Signed with the same registered key, so the signature check passes and the failure has
         // to come from the payload itself.
         server.RegisterFile("manifest.json", signedEnvelopeJson2);

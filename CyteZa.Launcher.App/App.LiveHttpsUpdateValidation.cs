@@ -28,7 +28,7 @@ public partial class App : Application
         string? baseDownloadUrl = null;
         string? clientDir = null;
         string target = "Data/Local/Eng/patch_s21_test.bmd";
-        string sha256 = "8ea0500ced11d152613ed0924cf72398576c3c0edfdb0dcbfbef5394d4f433fa";
+        string expectedSha256 = "8ea0500ced11d152613ed0924cf72398576c3c0edfdb0dcbfbef5394d4f433fa";
         string screenshotName = "08_https_real_update_completed.png";
 
         for (int i = 0; i < args.Length; i++)
@@ -44,7 +44,7 @@ public partial class App : Application
             else if (string.Equals(args[i], "--target-relative-path", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                 target = args[++i];
             else if (string.Equals(args[i], "--expected-sha256", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
-                sha256 = args[++i];
+                expectedSha256 = args[++i];
             else if (string.Equals(args[i], "--screenshot-name", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                 screenshotName = args[++i];
         }
@@ -90,10 +90,10 @@ public partial class App : Application
         {
             // A relative path resolves against the resolver base first, then the application
             // folder. If neither exists, it stays relative to the current directory.
-            string test1 = Path.Combine(pathResolver.BaseDirectory, cDir);
-            string test2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cDir);
-            if (Directory.Exists(test1)) cDir = test1;
-            else if (Directory.Exists(test2)) cDir = test2;
+            string baseCandidate = Path.Combine(pathResolver.BaseDirectory, cDir);
+            string appFolderCandidate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cDir);
+            if (Directory.Exists(baseCandidate)) cDir = baseCandidate;
+            else if (Directory.Exists(appFolderCandidate)) cDir = appFolderCandidate;
         }
         logger.Info("HttpsLiveTest", "Validando instalação sintética autorizada em: " + cDir);
 
@@ -131,14 +131,14 @@ public partial class App : Application
         var securityService = new Core.Services.EcdsaP256ManifestSecurityService(protectedPolicy, verifier);
         var staging = new Core.Services.TransactionalStagingManager(protectedPolicy, verifier, null);
         
-        var realPolicy = new Core.Services.AuthorizedOriginsPolicy();
+        var originsPolicy = new Core.Services.AuthorizedOriginsPolicy();
         // Only the hosts of these two URLs are allowed. An unparsable URL adds no host.
         if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out var mUri))
-            realPolicy.AddAllowedHost(mUri.Host);
+            originsPolicy.AddAllowedHost(mUri.Host);
         if (!string.IsNullOrWhiteSpace(baseDownloadUrl) && Uri.TryCreate(baseDownloadUrl, UriKind.Absolute, out var bUri))
-            realPolicy.AddAllowedHost(bUri.Host);
+            originsPolicy.AddAllowedHost(bUri.Host);
 
-        var downloader = new Core.Services.HttpRangeFileDownloader(null, realPolicy, verifier, null, logIoDiagnostics: true);
+        var downloader = new Core.Services.HttpRangeFileDownloader(null, originsPolicy, verifier, null, logIoDiagnostics: true);
         var releaseStateStore = new Core.Services.PersistentReleaseStateStore(null);
 
         var customResolver = new CustomLabPathResolver(cDir, pathResolver);
@@ -151,7 +151,7 @@ public partial class App : Application
 
         var orchestrator = new Core.Services.RealUpdateOrchestrator(
             securityService, verifier, downloader, staging, protectedPolicy,
-            customResolver, releaseStateStore, logger, config, realPolicy);
+            customResolver, releaseStateStore, logger, config, originsPolicy);
             
         var vm = new ViewModels.MainViewModel(customResolver, logger, orchestrator, null);
         var mainWin = new Views.MainWindow(vm);
@@ -223,16 +223,16 @@ public partial class App : Application
         var res = updateTask.GetAwaiter().GetResult();
 
         // Screenshot
-        var dir1 = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
-        var dir2 = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
-        if (!Directory.Exists(dir1)) Directory.CreateDirectory(dir1);
-        if (!Directory.Exists(dir2)) Directory.CreateDirectory(dir2);
+        var reportsScreenshotsDir = Path.Combine(pathResolver.BaseDirectory, "reports", "screenshots");
+        var evidenceScreenshotsDir = Path.Combine(pathResolver.BaseDirectory, "evidence", "screenshots");
+        if (!Directory.Exists(reportsScreenshotsDir)) Directory.CreateDirectory(reportsScreenshotsDir);
+        if (!Directory.Exists(evidenceScreenshotsDir)) Directory.CreateDirectory(evidenceScreenshotsDir);
 
-        string path = Path.Combine(dir1, screenshotName);
+        string path = Path.Combine(reportsScreenshotsDir, screenshotName);
         RenderElementToPng(mainWin.Content as System.Windows.FrameworkElement, 1240, 800, path);
 
         // Overwrites any earlier screenshot with the same name.
-        File.Copy(path, Path.Combine(dir2, screenshotName), true);
+        File.Copy(path, Path.Combine(evidenceScreenshotsDir, screenshotName), true);
 
         // The forward-slash target path is converted to the platform separator, and the whole file
         // is loaded to hash it. A file the update never wrote reads as empty and fails the check.
@@ -240,7 +240,7 @@ public partial class App : Application
         byte[] fileContent = File.Exists(targetPath) ? File.ReadAllBytes(targetPath) : Array.Empty<byte>();
         using var sha = System.Security.Cryptography.SHA256.Create();
         string actualHash = Convert.ToHexString(sha.ComputeHash(fileContent)).ToLowerInvariant();
-        string expectedHash = sha256.ToLowerInvariant();
+        string expectedHash = expectedSha256.ToLowerInvariant();
         // Upper- or lower-case hex in the expected hash both match.
         bool hashMatch = string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase);
 

@@ -305,15 +305,15 @@ public partial class App : Application
         Directory.CreateDirectory(rootDir);
         Directory.CreateDirectory(Path.Combine(rootDir, "Data", "Local", "Eng"));
 
-        byte[] initialBytes = new byte[50 * 1024];
-        new Random(777).NextBytes(initialBytes);
+        byte[] patchBytes = new byte[50 * 1024];
+        new Random(777).NextBytes(patchBytes);
 
-        byte[] newBytes = new byte[50 * 1024];
-        new Random(888).NextBytes(newBytes);
-        // On disk the file starts with newBytes (seed 888). The server serves initialBytes (seed
-        // 777), and the manifest's hash is taken from initialBytes, so the update must replace the
-        // disk contents with the server's.
-        File.WriteAllBytes(Path.Combine(rootDir, "Data", "Local", "Eng", "text.bmd"), newBytes);
+        byte[] outdatedLocalBytes = new byte[50 * 1024];
+        new Random(888).NextBytes(outdatedLocalBytes);
+        // On disk the file starts with outdatedLocalBytes (seed 888). The server serves patchBytes
+        // (seed 777), and the manifest's hash is taken from patchBytes, so the update must replace
+        // the disk contents with the server's.
+        File.WriteAllBytes(Path.Combine(rootDir, "Data", "Local", "Eng", "text.bmd"), outdatedLocalBytes);
 
         string ComputeSha(byte[] bytes)
         {
@@ -321,12 +321,12 @@ public partial class App : Application
             return Convert.ToHexString(sha.ComputeHash(bytes)).ToLowerInvariant();
         }
 
-        string targetSha = ComputeSha(initialBytes);
+        string targetSha = ComputeSha(patchBytes);
 
         using var server = new LocalTestHttpServer(0);
         // The per-chunk delay spreads the download over many timer ticks and progress reports.
         server.ThrottleChunkDelayMs = 25;
-        server.RegisterFile("patches/Data/Local/Eng/text.bmd", initialBytes);
+        server.RegisterFile("patches/Data/Local/Eng/text.bmd", patchBytes);
 
         var policy = new ProtectedFilesPolicy();
         var verifier = new RealStreamingSha256Verifier();
@@ -352,7 +352,7 @@ public partial class App : Application
                     new ManifestFileItemV2
                     {
                         Path = "Data/Local/Eng/text.bmd",
-                        Size = initialBytes.Length,
+                        Size = patchBytes.Length,
                         Sha256 = targetSha,
                         Policy = "official_strict"
                     }

@@ -41,7 +41,7 @@ namespace CyteZa.Launcher.App
             using var fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
             pngEncoder.Save(fileStream);
         }
-        private static int RunMv007LiveProbe(string statusApiUrl, string newsApiUrl, string? reportOutPath, ILauncherPathResolver pathResolver, Core.Interfaces.ILabLogger logger)
+        private static int RunStatusNewsLiveProbe(string statusApiUrl, string newsApiUrl, string? reportOutPath, ILauncherPathResolver pathResolver, Core.Interfaces.ILabLogger logger)
         {
             // Each run gets its own folder, named with a 32-hex-digit Guid, so concurrent probes
             // never share a news cache. If the resolver or its LogsDirectory is null, the folder
@@ -55,8 +55,8 @@ namespace CyteZa.Launcher.App
                 var statusService = new DefinitiveServerStatusService(
                     true, // isRemoteEnabled
                     statusApiUrl,
-                    (ServerClusterStatus?)null,
-                    (System.Net.Http.HttpClient?)null,
+                    null, // offlineStatus
+                    null, // httpClient
                     TimeSpan.Zero);
 
                 var newsService = new DefinitiveNewsService(
@@ -68,7 +68,7 @@ namespace CyteZa.Launcher.App
                     cachePath,
                     false); // useLocalFallback=false
 
-                // Injetar V006/V007/V008 diretamente
+                // Injetar os serviços de status e de notícias diretamente
                 using var vm = new ViewModels.MainViewModel(pathResolver, logger, null, statusService, newsService, null, false, null);
 
                 // Executa a atualização assíncrona (bloqueante no probe via GetAwaiter().GetResult())

@@ -37,7 +37,7 @@ namespace CyteZa.Launcher.App
                 string? statusApiUrl = null;
                 string? newsApiUrl = null;
                 string? reportOut = null;
-                bool testMv007Live = false;
+                bool runLiveProbe = false;
                 if (args != null)
                 {
                     for (int i = 0; i < args.Length; i++)
@@ -58,7 +58,7 @@ namespace CyteZa.Launcher.App
                         }
                         else if (string.Equals(args[i], "--test-mv007-live", StringComparison.OrdinalIgnoreCase))
                         {
-                            testMv007Live = true;
+                            runLiveProbe = true;
                         }
                     }
                 }
@@ -66,9 +66,9 @@ namespace CyteZa.Launcher.App
                 // The live probe is checked before any WPF object exists and before the mode
                 // flags, so `--test-mv007-live` anywhere in the arguments wins over every other
                 // mode. The status and news URLs from the first loop are used only by this probe.
-                if (testMv007Live)
+                if (runLiveProbe)
                 {
-                    return RunMv007LiveProbe(statusApiUrl, newsApiUrl, reportOut, pathResolver, logger);
+                    return RunStatusNewsLiveProbe(statusApiUrl, newsApiUrl, reportOut, pathResolver, logger);
                 }
 
                 logger.Info("AppStartup", "Inicializando instância de Application WPF...");

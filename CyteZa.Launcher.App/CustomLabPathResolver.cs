@@ -16,8 +16,8 @@ namespace CyteZa.Launcher.App
 
         public CustomLabPathResolver(string clientRoot, ILauncherPathResolver inner)
         {
-            _clientRoot = clientRoot ?? throw new ArgumentNullException("clientRoot");
-            _inner = inner ?? throw new ArgumentNullException("inner");
+            _clientRoot = clientRoot ?? throw new ArgumentNullException(nameof(clientRoot));
+            _inner = inner ?? throw new ArgumentNullException(nameof(inner));
         }
 
         public string BaseDirectory => _inner.BaseDirectory;
