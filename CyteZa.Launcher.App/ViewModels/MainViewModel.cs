@@ -870,8 +870,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         // Sem modelo de distribuição real conectado não há verificação automática:
         // retorna em silêncio, sem banner de status.
-        bool isConnectedToRealDistribution = _updateOrchestrator is RealUpdateOrchestrator demoOrchestrator
-            && demoOrchestrator.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest;
+        bool isConnectedToRealDistribution = _updateOrchestrator is RealUpdateOrchestrator realOrchestrator
+            && realOrchestrator.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest;
         if (!isConnectedToRealDistribution)
         {
             return;
@@ -911,17 +911,17 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         {
             // In this state the readiness flags still follow the local prerequisites, and the bar
             // color depends on whether they pass. Retry is always offered.
-            bool availFail = CheckPlaytestPrerequisites(out string failReason);
-            VerificationCompleted = availFail;
-            FilesIntegrityVerified = availFail;
-            InstallationReady = availFail;
+            bool prerequisitesMet = CheckPlaytestPrerequisites(out string failReason);
+            VerificationCompleted = prerequisitesMet;
+            FilesIntegrityVerified = prerequisitesMet;
+            InstallationReady = prerequisitesMet;
             IsProgressIndeterminate = false;
             ProgressValue = 0;
             PercentageText = string.Empty;
             DownloadSpeedText = string.Empty;
 
             IsUpdateRetryVisible = true;
-            ProgressBarColorHex = availFail ? "#FFB300" : "#EF5350";
+            ProgressBarColorHex = prerequisitesMet ? "#FFB300" : "#EF5350";
             StateTitleText = Strings.StateVerificationUnavailable;
             StatusDetailText = Strings.DetailVerificationUnavailable;
 
@@ -1166,8 +1166,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         await RefreshServerStatusAsync(false);
 
         // Modo laboratório (sem distribuição remota / Auto Discovery): sem manifesto para verificar.
-        bool isConnectedToRealDistributionCheck = _updateOrchestrator is RealUpdateOrchestrator demoOrchCheck
-            && demoOrchCheck.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest;
+        bool isConnectedToRealDistributionCheck = _updateOrchestrator is RealUpdateOrchestrator realOrchestrator
+            && realOrchestrator.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest;
         string workingDir = _pathResolver?.ClientWorkingDirectory;
         string markerFileCheck = !string.IsNullOrWhiteSpace(workingDir)
             ? Path.Combine(workingDir, "LAB_CLIENT_MARKER.json")
@@ -1236,8 +1236,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         // Proteção de Cliente Real: sem endpoint remoto de manifesto e com cliente real
         // autorizado, o reparo não é executado sobre os arquivos do cliente.
-        bool isConnectedToRealDistribution = _updateOrchestrator is RealUpdateOrchestrator demoOrch
-            && demoOrch.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest;
+        bool isConnectedToRealDistribution = _updateOrchestrator is RealUpdateOrchestrator realOrchestrator
+            && realOrchestrator.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest;
         string workingDirRepair = _pathResolver?.ClientWorkingDirectory;
         string markerFileRepair = !string.IsNullOrWhiteSpace(workingDirRepair)
             ? Path.Combine(workingDirRepair, "LAB_CLIENT_MARKER.json")
@@ -1848,11 +1848,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     public async Task RefreshInitialRemoteDataAsync()
     {
-        if (!TryGetLifetimeToken(out CancellationToken innerToken)) return;
+        if (!TryGetLifetimeToken(out CancellationToken lifetimeToken)) return;
 
         await Task.WhenAll(
-            RefreshNewsAsync(innerToken),
-            RefreshServerStatusAsync(false, innerToken)
+            RefreshNewsAsync(lifetimeToken),
+            RefreshServerStatusAsync(false, lifetimeToken)
         ).ConfigureAwait(false);
     }
 
@@ -1957,12 +1957,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         // Blocks the caller until the status arrives. Any failure becomes an Unavailable status,
         // and the result is applied on the calling thread without RunOnUi.
-        if (!TryGetLifetimeToken(out CancellationToken outerToken)) return;
+        if (!TryGetLifetimeToken(out CancellationToken lifetimeToken)) return;
 
         ServerClusterStatus status;
         try
         {
-            status = Task.Run(async () => await _statusService.GetClusterStatusAsync(forceMaintenance, outerToken).ConfigureAwait(false)).GetAwaiter().GetResult();
+            status = Task.Run(async () => await _statusService.GetClusterStatusAsync(forceMaintenance, lifetimeToken).ConfigureAwait(false)).GetAwaiter().GetResult();
         }
         catch
         {
@@ -2205,35 +2205,35 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         else if (status.State == ServerAvailabilityState.Online)
         {
             // An entry missing from SubServers counts as online in the flags below.
-            var csSub = status.SubServers?.FirstOrDefault(s => s.ServerCode == 20 || s.ServerCode == 1);
-            var sub1 = status.SubServers?.FirstOrDefault(s => s.ServerCode == 19);
-            var sub2 = status.SubServers?.FirstOrDefault(s => s.ServerCode == 21 || s.ServerCode == 2);
+            var room1Sub = status.SubServers?.FirstOrDefault(s => s.ServerCode == 20 || s.ServerCode == 1);
+            var castleSiegeSub = status.SubServers?.FirstOrDefault(s => s.ServerCode == 19);
+            var vipSub = status.SubServers?.FirstOrDefault(s => s.ServerCode == 21 || s.ServerCode == 2);
 
             // The value is nullable; only an explicit false counts as offline.
-            bool csOnline = status.IsConnectServerOnline != false;
-            bool sub1Online = csSub == null || csSub.State == ServerAvailabilityState.Online;
-            bool sub2Online = sub1 == null || sub1.State == ServerAvailabilityState.Online;
-            bool sub3Online = sub2 == null || sub2.State == ServerAvailabilityState.Online;
+            bool connectServerOnline = status.IsConnectServerOnline != false;
+            bool room1Online = room1Sub == null || room1Sub.State == ServerAvailabilityState.Online;
+            bool castleSiegeOnline = castleSiegeSub == null || castleSiegeSub.State == ServerAvailabilityState.Online;
+            bool vipOnline = vipSub == null || vipSub.State == ServerAvailabilityState.Online;
 
-            bool anyOffline = !csOnline || !sub1Online || !sub2Online || !sub3Online;
+            bool anyOffline = !connectServerOnline || !room1Online || !castleSiegeOnline || !vipOnline;
 
             ServerOverallBadgeText = Strings.ServersOnlineBadge;
             ServerOverallDotColor = anyOffline ? "#FFB300" : "#00E676"; // Yellow if any server down, else Green
 
-            ConnectServerStatusText = csOnline ? Strings.ConnectServerOnline : Strings.ConnectServerOffline;
-            SubServerRegularStatusText = sub1Online ? Strings.Room1Online : Strings.Room1Offline;
+            ConnectServerStatusText = connectServerOnline ? Strings.ConnectServerOnline : Strings.ConnectServerOffline;
+            SubServerRegularStatusText = room1Online ? Strings.Room1Online : Strings.Room1Offline;
 
-            if (sub1 != null && sub2 != null)
+            if (castleSiegeSub != null && vipSub != null)
             {
-                SubServerVipStatusText = "CS: " + (sub2Online ? "Online" : "Offline") + " • VIP: " + (sub3Online ? "Online" : "Offline");
+                SubServerVipStatusText = "CS: " + (castleSiegeOnline ? "Online" : "Offline") + " • VIP: " + (vipOnline ? "Online" : "Offline");
             }
-            else if (sub1 != null)
+            else if (castleSiegeSub != null)
             {
-                SubServerVipStatusText = sub2Online ? "CS: Online" : "CS: Offline";
+                SubServerVipStatusText = castleSiegeOnline ? "CS: Online" : "CS: Offline";
             }
-            else if (sub2 != null)
+            else if (vipSub != null)
             {
-                SubServerVipStatusText = sub3Online ? Strings.VipRoomOnline : Strings.VipRoomOffline;
+                SubServerVipStatusText = vipOnline ? Strings.VipRoomOnline : Strings.VipRoomOffline;
             }
             else
             {
@@ -2441,8 +2441,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         bool isSyntheticLabDr = markerFileDr != null && File.Exists(markerFileDr);
         if (HasAuthorizedClientInstallation(out _) && !isSyntheticLabDr)
         {
-            if (_updateOrchestrator is RealUpdateOrchestrator demoOrchDr
-                && demoOrchDr.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest)
+            if (_updateOrchestrator is RealUpdateOrchestrator realOrchestrator
+                && realOrchestrator.GetEndpointConfiguration().Mode == UpdateVerificationMode.Manifest)
             {
                 StateTitleText = Strings.StateCheckingFiles;
                 StatusDetailText = Strings.StateCheckingFiles;
@@ -2453,7 +2453,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                     // A null result is shown as unavailable, and zero files as up to date.
                     // Otherwise the diff is shown, then the normal check runs, and that check
                     // opens the confirmation modal for large updates.
-                    var confirmationRequest = await demoOrchDr.InspectRemoteIncrementalDiffAsync(CancellationToken.None);
+                    var confirmationRequest = await realOrchestrator.InspectRemoteIncrementalDiffAsync(CancellationToken.None);
                     IsProgressIndeterminate = false;
 
                     if (confirmationRequest == null)
@@ -2542,7 +2542,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // subfolder. Existing files are analysed as they are.
             if (!Directory.Exists(targetDir) || Directory.GetFiles(targetDir, "*.*", SearchOption.AllDirectories).Length == 0)
             {
-                var fixtureFactory = new SyntheticClientFixtureFactory(539365408);
+                var fixtureFactory = new SyntheticClientFixtureFactory(SyntheticClientFixtureFactory.DefaultSeed);
                 await fixtureFactory.GenerateScenarioAsync(targetDir, SyntheticFixtureProfile.Standard, SyntheticScenario.Clean, CancellationToken.None);
             }
 

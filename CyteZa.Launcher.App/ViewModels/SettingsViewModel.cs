@@ -421,12 +421,12 @@ namespace CyteZa.Launcher.App.ViewModels
                 return;
             }
 
-            string exePath1 = Path.Combine(path, "StartGame.exe");
-            string exePath2 = Path.Combine(path, "Main.exe");
+            string startGameExePath = Path.Combine(path, "StartGame.exe");
+            string mainExePath = Path.Combine(path, "Main.exe");
             string dataPath = Path.Combine(path, "Data");
 
-            bool hasStartGame = File.Exists(exePath1);
-            bool hasMain = File.Exists(exePath2);
+            bool hasStartGame = File.Exists(startGameExePath);
+            bool hasMain = File.Exists(mainExePath);
             bool hasData = Directory.Exists(dataPath);
 
             // A folder lacking both an executable and Data reports the missing executable.
@@ -527,7 +527,7 @@ namespace CyteZa.Launcher.App.ViewModels
 
                     if (!string.IsNullOrWhiteSpace(workingDir) && Directory.Exists(workingDir))
                     {
-                        var w = await applier.ApplyConfigurationAsync(
+                        applyResult = await applier.ApplyConfigurationAsync(
                             workingDir,
                             res,
                             winMode,
@@ -539,7 +539,6 @@ namespace CyteZa.Launcher.App.ViewModels
                             doRemember,
                             CancellationToken.None,
                             normalizedLang).ConfigureAwait(false);
-                        applyResult = w;
                     }
                 }).ConfigureAwait(true);
 

@@ -19,14 +19,14 @@ namespace CyteZa.Launcher.App.Views
             DataContext = ViewModel;
 
             ViewModel.RequestOpenSettings += OnRequestOpenSettings;
-            ViewModel.RequestMinimizeWindow += (s, e) => { WindowState = System.Windows.WindowState.Minimized; return; };
-            ViewModel.RequestCloseWindow += (s, e) => { Close(); return; };
+            ViewModel.RequestMinimizeWindow += (s, e) => { WindowState = System.Windows.WindowState.Minimized; };
+            ViewModel.RequestCloseWindow += (s, e) => { Close(); };
 
             // A DispatcherTimer ticks on the UI thread, so NextBanner can touch bound state
             // directly.
             System.Windows.Threading.DispatcherTimer bannerTimer = new System.Windows.Threading.DispatcherTimer();
             bannerTimer.Interval = TimeSpan.FromSeconds(7.0);
-            bannerTimer.Tick += (s, e) => { ViewModel.NextBanner(); return; };
+            bannerTimer.Tick += (s, e) => { ViewModel.NextBanner(); };
 
             Loaded += async (s, e) =>
             {
@@ -34,7 +34,6 @@ namespace CyteZa.Launcher.App.Views
                 // the check runs.
                 bannerTimer.Start();
                 await ViewModel.RunStartupUpdateCheckAsync();
-                return;
             };
 
             Closed += (s, e) =>
@@ -43,7 +42,6 @@ namespace CyteZa.Launcher.App.Views
                 // ticking into a disposed view model.
                 bannerTimer.Stop();
                 ViewModel?.Dispose();
-                return;
             };
         }
 

@@ -19,7 +19,7 @@ namespace CyteZa.Launcher.App.Views
 
             // The view model closes the window through this event instead of holding a window
             // reference.
-            ViewModel.RequestClose += (s, e) => { Close(); return; };
+            ViewModel.RequestClose += (s, e) => { Close(); };
         }
 
         public SettingsViewModel ViewModel { get; }
